@@ -1,0 +1,143 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace CorewoodFortified;
+
+/// <summary>
+/// Grass on the trap's cover, toggled from <see cref="MainConfig.groundTrapGrass"/>.
+/// </summary>
+internal sealed partial class GroundTrapGrass : MonoBehaviour
+{
+    private GroundTrap m_trap;
+    private ZNetView m_nview;
+    private bool m_built;
+    private readonly List<GameObject> m_grass = new List<GameObject>();
+
+    private void Start()
+    {
+        m_trap = GetComponent<GroundTrap>();
+        m_nview = GetComponent<ZNetView>();
+
+        // Without a trap or a live network view, such as on the placement ghost, no grass is built
+        // or subscribed to.
+        if (!m_trap || !m_nview || !m_nview.IsValid())
+        {
+            enabled = false;
+            return;
+        }
+
+        // Unsubscribed in OnDestroy, so a destroyed trap is never called from the setting.
+        MainConfig.groundTrapGrass.SettingChanged += OnSettingChanged;
+
+        Apply();
+    }
+
+    private void OnDestroy()
+    {
+        MainConfig.groundTrapGrass.SettingChanged -= OnSettingChanged;
+    }
+
+    private void OnSettingChanged(object sender, System.EventArgs e)
+    {
+        Apply();
+    }
+
+    private void Apply()
+    {
+        bool show = MainConfig.groundTrapGrass.Value;
+
+        // Built on first need only; a failed build returns false and is tried again next time the
+        // setting turns on.
+        if (show && !m_built)
+        {
+            m_built = Build();
+        }
+
+        foreach (GameObject grass in m_grass)
+        {
+            if (grass)
+            {
+                grass.SetActive(show);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Whether one clutter type grows at the given point, by the same checks
+    /// <see cref="ClutterSystem"/> makes.
+    /// </summary>
+    private static bool Grows(ClutterSystem clutter, ClutterSystem.Clutter kind, Vector3 point, Heightmap heightmap)
+    {
+        // Altitude counts from the water level, as the clutter limits do.
+        float alt = point.y - clutter.m_waterLevel;
+
+        if (alt < kind.m_minAlt || alt > kind.m_maxAlt)
+        {
+            return false;
+        }
+
+        if (kind.m_inForest)
+        {
+            float forest = WorldGenerator.GetForestFactor(point);
+
+            if (forest < kind.m_forestTresholdMin || forest > kind.m_forestTresholdMax)
+            {
+                return false;
+            }
+        }
+
+        if (kind.m_fractalScale > 0f)
+        {
+            float fractal = Utils.Fbm(
+                (point * 0.01f * kind.m_fractalScale) + new Vector3(kind.m_fractalOffset, 0f, 0f), 3, 1.6f, 0.7f);
+
+            if (fractal < kind.m_fractalTresholdMin || fractal > kind.m_fractalTresholdMax)
+            {
+                return false;
+            }
+        }
+
+        // Equal limits mean the clutter ignores the vegetation mask, so it is not sampled.
+        if (kind.m_minVegetation != kind.m_maxVegetation)
+        {
+            float vegetation = heightmap.GetVegetationMask(point);
+
+            if (vegetation > kind.m_maxVegetation || vegetation < kind.m_minVegetation)
+            {
+                return false;
+            }
+        }
+
+        return true;
+    }
+
+    private InstanceRenderer AddRenderer(ClutterSystem clutter, ClutterSystem.Clutter kind, Transform parent)
+    {
+        GameObject renderer = Instantiate(kind.m_prefab, transform.position, Quaternion.identity, parent);
+
+        renderer.name = "cwf_grass_" + kind.m_name;
+
+        InstanceRenderer instances = renderer.GetComponent<InstanceRenderer>();
+
+        if (!instances)
+        {
+            Destroy(renderer);
+            return null;
+        }
+
+        // The renderer may carry instances from its prefab, only the expected ones may be here:
+        instances.Clear();
+
+        // Not drawn farther than the clutter system's own near range:
+        float near = clutter.m_distance - (clutter.m_grassPatchSize / 2f);
+
+        if (instances.m_lodMaxDistance > near)
+        {
+            instances.m_lodMaxDistance = near;
+        }
+
+        m_grass.Add(renderer);
+
+        return instances;
+    }
+}

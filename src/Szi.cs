@@ -1,0 +1,500 @@
+using System.Text;
+using UnityEngine.Rendering;
+
+namespace CorewoodFortified;
+
+// A tube mesh drawn along a rope's points.
+internal sealed class RopeTube
+{
+  private const int Sides = 8;
+  // U covers half the texture around the rope.
+  private const float WrapU = 0.5f;
+
+  private readonly GameObject m_object;
+  private readonly Mesh m_mesh;
+  private Vector3[] m_vertices;
+  private Vector3[] m_normals;
+  private Vector2[] m_uvs;
+  private int m_rings;
+
+  public RopeTube(string name, Transform parent)
+  {
+    m_object = new GameObject(name);
+    m_object.transform.SetParent(parent, false);
+    m_mesh = new Mesh { name = name };
+    m_mesh.MarkDynamic();
+    m_object.AddComponent<MeshFilter>().sharedMesh = m_mesh;
+    MeshRenderer renderer = m_object.AddComponent<MeshRenderer>();
+    renderer.sharedMaterial = ZiplineVisuals.RopeMaterial;
+    renderer.shadowCastingMode = ShadowCastingMode.On;
+    renderer.receiveShadows = true;
+  }
+
+  public bool Visible
+  {
+    get => m_object.activeSelf;
+    set
+    {
+      if (m_object.activeSelf != value)
+        m_object.SetActive(value);
+    }
+  }
+
+  // Points are in world space, one ring each; the mesh is built in the tube's local space.
+  public void Build(Vector3[] points, float thickness)
+  {
+    int count = points.Length;
+    if (count < 2)
+    {
+      Visible = false;
+      return;
+    }
+    if (count != m_rings)
+      Allocate(count);
+
+    Transform parent = m_object.transform;
+    float radius = Mathf.Max(0.001f, thickness * 0.5f);
+    // One trip around the rope spans WrapU of the texture, so V advances by the same amount per
+    // circumference. With a 0.1 m radius that is 0.5 / 0.628, about 0.8 per metre.
+    float vPerMetre = WrapU / (2 * Mathf.PI * radius); // keeps the fibres square along the rope
+    float length = 0;
+    Vector3 side = Vector3.zero;
+    for (int i = 0; i < count; ++i)
+    {
+      // A central difference, falling back to one-sided at the two ends.
+      Vector3 tangent = (points[Mathf.Min(i + 1, count - 1)] - points[Mathf.Max(i - 1, 0)]).normalized;
+      if (i > 0)
+        length += Vector3.Distance(points[i - 1], points[i]);
+
+      // Carry the previous side direction along, so the mesh does not twist as the rope bends.
+      side = i == 0 ? FirstSide(tangent) : Vector3.ProjectOnPlane(side, tangent).normalized;
+      // If the carried side becomes almost parallel to the tangent, projecting leaves near zero,
+      // so a fresh side is chosen.
+      if (side.sqrMagnitude < 0.5f)
+        side = FirstSide(tangent);
+      Vector3 up = Vector3.Cross(tangent, side);
+
+      Vector3 center = parent.InverseTransformPoint(points[i]);
+      // Sides + 1 vertices per ring, so the seam has two vertices: one at U 0 and one at U WrapU.
+      for (int j = 0; j <= Sides; ++j)
+      {
+        float angle = j / (float)Sides * 2 * Mathf.PI;
+        Vector3 worldNormal = side * Mathf.Cos(angle) + up * Mathf.Sin(angle);
+        Vector3 normal = parent.InverseTransformDirection(worldNormal);
+        // Rings are laid out one after another, Sides + 1 vertices each; Allocate's triangles use
+        // the same layout.
+        int vertex = i * (Sides + 1) + j;
+        m_vertices[vertex] = center + normal * radius;
+        m_normals[vertex] = normal;
+        m_uvs[vertex] = new Vector2(j / (float)Sides * WrapU, length * vPerMetre);
+      }
+    }
+
+    m_mesh.vertices = m_vertices;
+    m_mesh.normals = m_normals;
+    m_mesh.uv = m_uvs;
+    m_mesh.RecalculateBounds();
+    // Needs the UVs and normals set above.
+    m_mesh.RecalculateTangents();
+    Visible = true;
+  }
+
+  public void Destroy()
+  {
+    if (m_object != null) UnityEngine.Object.Destroy(m_object);
+    if (m_mesh != null) UnityEngine.Object.Destroy(m_mesh);
+  }
+
+  // Buffers and triangles only change when the ring count does.
+  private void Allocate(int rings)
+  {
+    m_rings = rings;
+    // For example, 10 rings give 90 vertices and 9 * 8 * 2 = 144 triangles.
+    int count = rings * (Sides + 1);
+    m_vertices = new Vector3[count];
+    m_normals = new Vector3[count];
+    m_uvs = new Vector2[count];
+    int[] triangles = new int[(rings - 1) * Sides * 6];
+    int t = 0;
+    for (int i = 0; i < rings - 1; ++i)
+      for (int j = 0; j < Sides; ++j)
+      {
+        int a = i * (Sides + 1) + j;
+        int b = a + Sides + 1;
+        triangles[t++] = a;
+        triangles[t++] = a + 1;
+        triangles[t++] = b;
+        triangles[t++] = b;
+        triangles[t++] = a + 1;
+        triangles[t++] = b + 1;
+      }
+    // Clear first, so the old triangles never index past the new vertex count.
+    m_mesh.Clear();
+    m_mesh.vertices = m_vertices;
+    m_mesh.triangles = triangles;
+  }
+
+  // A side direction across the tangent, with a fallback for vertical ropes.
+  private static Vector3 FirstSide(Vector3 tangent)
+  {
+    Vector3 side = Vector3.Cross(Vector3.up, tangent);
+    if (side.sqrMagnitude < 1e-4f)
+      side = Vector3.Cross(Vector3.right, tangent);
+    return side.normalized;
+  }
+}
+
+// A zipline post: ropes are tied to its top, and using it starts a ride or handles a carried rope.
+public class ZiplineAnchor : MonoBehaviour, Hoverable, Interactable
+{
+  internal const string GearName = "zipline_gear";
+
+  internal static readonly List<ZiplineAnchor> All = new();
+  /// <summary>
+  /// Scratch lists, reused so the per-frame and hover calls do not allocate; each caller clears its
+  /// own list.
+  /// </summary>
+  private static readonly List<ZiplineRope> s_ropes = new();
+  private static readonly List<ZiplineRope> s_toRemove = new();
+  private static readonly List<ZiplineRope> s_count = new();
+  private static readonly List<ZiplineRope> s_moved = new();
+  private static readonly List<ZiplineRope> s_aim = new();
+  private static readonly StringBuilder s_text = new();
+
+  // Where ropes are tied, in the post's local space.
+  public Vector3 m_localRopePoint = new(0, 4.495f, 0);
+
+  private ZDOID m_zdoid = ZDOID.None;
+
+  private ZNetView m_nview;
+  private WearNTear m_wearNTear;
+  private Piece m_piece;
+  private bool m_registered;
+  private Vector3 m_knownPoint; // where the attached ropes were last seen tied
+  private Transform m_gear;
+  private float m_nextAim;
+
+  internal Vector3 RopePoint => transform.TransformPoint(m_localRopePoint);
+  internal ZDOID ZdoId => m_zdoid;
+  internal bool IsValid => m_registered && m_nview != null && m_nview.IsValid();
+
+  private string Name => m_piece != null ? m_piece.m_name : "$piece_mm_corewood_zipline_post";
+
+  private void Start()
+  {
+    m_nview = GetComponent<ZNetView>();
+    m_piece = GetComponent<Piece>();
+    if (m_nview == null || !m_nview.IsValid())
+      return;
+    All.Add(this);
+    m_registered = true;
+    m_zdoid = m_nview.GetZDO().m_uid;
+    m_wearNTear = GetComponent<WearNTear>();
+    if (m_wearNTear != null)
+      m_wearNTear.m_onDestroyed += OnPostDestroyed;
+    m_knownPoint = RopePoint;
+    m_gear = Utils.FindChild(transform, GearName);
+  }
+
+  // Moves the ends of every rope tied here when the post has moved, and takes down ropes that no longer fit.
+  private void CheckMoved()
+  {
+    if (!IsValid)
+      return;
+    Vector3 now = RopePoint;
+    Vector3 was = m_knownPoint;
+    // 0.0025 is 0.05 squared, so moves under 5 cm are ignored.
+    if ((now - m_knownPoint).sqrMagnitude < 0.0025f)
+      return; // moved less than 5 cm
+    // Advance this either way, so the next move is measured from here.
+    m_knownPoint = now;
+    if (RopeCarry.Active && RopeCarry.From == this)
+      RopeCarry.FromPoint = now; // the drag in progress picks it up too
+    // Non-owners still track the new point, so a later move is measured correctly if ownership
+    // changes.
+    if (!m_nview.IsOwner())
+      return; // only the owner updates the ropes
+    // Collected first, because DestroyRope may change ZiplineRope.All while it is being
+    // enumerated.
+    s_moved.Clear();
+    foreach (ZiplineRope rope in ZiplineRope.All)
+      if (rope != null && rope.Path != null && rope.Path.HasEnd(was, 0.4f))
+        s_moved.Add(rope);
+    foreach (ZiplineRope rope in s_moved)
+    {
+      Vector3 other = rope.Path.OtherEnd(was);
+      // A rope that no longer fits from the new spot is taken down.
+      if (!Fits(now, other, rope.SagFactor, out string problem))
+      {
+        rope.DestroyRope();
+        ZiplineMessages.LogInfo("A moved zipline post's rope no longer fits and was taken down: " + problem);
+        Player local = Player.m_localPlayer;
+        if (local != null && Vector3.Distance(local.transform.position, now) < 40f)
+          ZiplineMessages.Say(local, LocalisedText.Get("text_zipline_rope_taken_down", problem),
+            LocalisedText.Get("text_zipline_rope_taken_down_short", problem));
+      }
+      else
+        rope.MoveEnd(was, now);
+    }
+    s_moved.Clear();
+  }
+
+  // Whether a rope between two points with this sag can be built.
+  internal static bool Fits(Vector3 a, Vector3 b, float sag, out string problem)
+  {
+    problem = null;
+    float length = Vector3.Distance(a, b);
+    // Ropes under 4 m are rejected before the slope, which divides by the length.
+    if (length < 4f)
+    {
+      problem = LocalisedText.Get("text_zipline_too_close");
+      return false;
+    }
+    float maxLength = MainConfig.ziplineMaxRopeLength.Value;
+    if (length > maxLength)
+    {
+      problem = LocalisedText.Get("text_zipline_too_far", length.ToString("0"), maxLength.ToString("0"));
+      return false;
+    }
+    // The angle above horizontal from rise over rope length: a 10 m rise over a 40 m rope gives
+    // asin(0.25), about 14 degrees.
+    float slope = Mathf.Asin(Mathf.Clamp01(Mathf.Abs(b.y - a.y) / length)) * Mathf.Rad2Deg;
+    if (slope > MainConfig.ziplineMaxSlope.Value)
+    {
+      problem = LocalisedText.Get("text_zipline_too_steep", slope.ToString("0"), MainConfig.ziplineMaxSlope.Value.ToString("0"));
+      return false;
+    }
+    if (MainConfig.ziplineRequireClearance.Value &&
+        !RopeCarry.CheckClearance(new RopePath(a, b, sag), out string blocker))
+    {
+      problem = string.IsNullOrEmpty(blocker) ? LocalisedText.Get("text_zipline_in_the_way") : blocker;
+      return false;
+    }
+    return true;
+  }
+
+  private void Update()
+  {
+    // Throttles both checks to twice a second; AimGear may shorten this while a rope is being
+    // carried.
+    if (!m_registered || Time.time < m_nextAim)
+      return;
+    m_nextAim = Time.time + 0.5f;
+    // Each check is caught on its own, so a failing move check does not stop the gear aiming.
+    try { CheckMoved(); } catch (Exception ex) { ZiplineMessages.LogDebug("Moved zipline post check failed: " + ex.Message); }
+    try { AimGear(); }    catch (Exception ex) { ZiplineMessages.LogDebug("Zipline pulley aim failed: " + ex.Message); }
+  }
+
+  // Turns the pulley gear toward the player carrying a rope from here, or along the first rope tied here.
+  private void AimGear()
+  {
+    if (m_gear == null)
+      return;
+    Vector3 post = RopePoint;
+    // A rope carried from here points the gear at the player.
+    Vector3 dir = Vector3.zero;
+    if (RopeCarry.IsSource(this) && Player.m_localPlayer != null)
+    {
+      dir = Player.m_localPlayer.transform.position - post;
+      // Follow the player more often while they carry the rope.
+      m_nextAim = Time.time + 0.1f;
+    }
+    else
+    {
+      List<ZiplineRope> ropes = GetRopes(s_aim);
+      if (ropes.Count > 0 && ropes[0].Path != null)
+        dir = ropes[0].Path.OtherEnd(post) - post;
+    }
+    // Keep the gear level.
+    dir.y = 0;
+    if (dir.sqrMagnitude < 0.01f)
+      return; // leave the gear where it was rather than folding it down when nothing is near
+    m_gear.rotation = Quaternion.LookRotation(dir.normalized, Vector3.up);
+  }
+
+  private void OnDestroy()
+  {
+    if (m_registered)
+      All.Remove(this);
+    if (m_wearNTear != null)
+      m_wearNTear.m_onDestroyed -= OnPostDestroyed;
+    // Only a post that a rope is being carried from needs the checks below.
+    if (!m_registered || !RopeCarry.IsSource(this))
+      return;
+    // A post whose ZDO is gone was removed, not just unloaded.
+    bool removed = false;
+    try
+    {
+      // Tells an unload apart from a removal: after an unload the ZDO remains.
+      removed = ZDOMan.instance != null && !m_zdoid.IsNone() && ZDOMan.instance.GetZDO(m_zdoid) == null;
+    }
+    catch (Exception ex) { ZiplineMessages.LogWarning("Checking a removed zipline post failed: " + ex.Message); }
+    if (removed)
+      RopeCarry.SourceDestroyed(this);
+    else
+      RopeCarry.SourceUnloaded(this); // out of range: keep the rope, to put back or retrieve later
+  }
+
+  // Called when the post is destroyed: drops a rope carried from it and takes down the ropes tied to it.
+  private void OnPostDestroyed()
+  {
+    try { RopeCarry.SourceDestroyed(this); }
+    catch (Exception ex) { ZiplineMessages.LogWarning("Dropping the carried rope from a destroyed zipline post failed: " + ex.Message); }
+    try
+    {
+      // Collected before destroying, because DestroyRope may change ZiplineRope.All while it is
+      // being enumerated.
+      List<ZiplineRope> ropes = GetRopes(s_toRemove);
+      foreach (ZiplineRope rope in ropes)
+        rope.DestroyRope();
+      s_toRemove.Clear();
+    }
+    catch (Exception ex) { ZiplineMessages.LogWarning("Removing ropes from a destroyed zipline post failed: " + ex.Message); }
+  }
+
+  // The valid post whose rope point lies within tolerance of a point.
+  internal static ZiplineAnchor FindAt(Vector3 point, float tolerance)
+  {
+    float tolSqr = tolerance * tolerance;
+    foreach (ZiplineAnchor anchor in All)
+      if (anchor != null && anchor.IsValid && (anchor.RopePoint - point).sqrMagnitude <= tolSqr)
+        return anchor;
+    return null;
+  }
+
+  internal List<ZiplineRope> GetRopes(List<ZiplineRope> result)
+  {
+    result.Clear();
+    Vector3 point = RopePoint;
+    foreach (ZiplineRope rope in ZiplineRope.All)
+      if (rope != null && rope.Path != null && rope.Path.HasEnd(point, 0.4f))
+        result.Add(rope);
+    return result;
+  }
+
+  internal int RopeCount() => GetRopes(s_count).Count;
+
+  // The rope whose far end is closest to straight ahead.
+  internal ZiplineRope PickRope(List<ZiplineRope> ropes, out int index)
+  {
+    index = -1;
+    if (ropes.Count == 0)
+      return null;
+    Vector3 aim = GameCamera.instance != null ? GameCamera.instance.transform.forward
+      : (Player.m_localPlayer != null ? Player.m_localPlayer.transform.forward : Vector3.forward);
+    aim.y = 0;
+    // When looking straight up or down, the flattened aim is near zero, so it falls back to world
+    // forward.
+    aim = aim.sqrMagnitude >= 1e-4f ? aim.normalized : Vector3.forward;
+    Vector3 point = RopePoint;
+    float best = float.MinValue;
+    for (int i = 0; i < ropes.Count; ++i)
+    {
+      Vector3 to = ropes[i].Path.OtherEnd(point) - point;
+      to.y = 0; // horizontal only, so steep and level ropes are treated alike
+      // A rope tied straight overhead reads as neither way, so it loses to one that actually is.
+      float score = to.sqrMagnitude > 1e-4f ? Vector3.Dot(to.normalized, aim) : -2f;
+      if (score > best) { best = score; index = i; }
+    }
+    return index >= 0 ? ropes[index] : null;
+  }
+
+  public string GetHoverName() => Localization.instance.Localize(Name);
+  public float GetHoverOffset() => 0.5f;
+
+  public string GetHoverText()
+  {
+    try
+    {
+      s_text.Clear();
+      s_text.Append(Name);
+      if (!MainConfig.enableZiplines.Value)
+      {
+        s_text.Append("\n$text_ziplines_disabled");
+        return Localization.instance.Localize(s_text.ToString());
+      }
+      if (!IsValid)
+        return Localization.instance.Localize(s_text.ToString());
+      if (RopeCarry.Active)
+      {
+        if (RopeCarry.IsSource(this))
+          s_text.Append("\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] $text_zipline_put_back");
+        else if (RopeCarry.CanTieTo(this, out float length, out string why))
+          s_text.Append("\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] " + LocalisedText.Get("text_zipline_tie_here", length.ToString("0")));
+        else
+          s_text.Append("\n<color=#ff9a7a>" + why + "</color>");
+        return Localization.instance.Localize(s_text.ToString());
+      }
+      List<ZiplineRope> ropes = GetRopes(s_ropes);
+      Vector3 point = RopePoint;
+      ZiplineRope aimed = PickRope(ropes, out int index);
+      if (aimed != null)
+      {
+        float drop = aimed.Path.OtherEnd(point).y - point.y;
+        // Drops under 1 m read as level; otherwise the rounded height change is shown as up or
+        // down.
+        string direction = Mathf.Abs(drop) < 1f ? LocalisedText.Get("text_zipline_level")
+          : LocalisedText.Get(drop < 0 ? "text_zipline_down" : "text_zipline_up", Mathf.Abs(drop).ToString("0"));
+        s_text.Append("\n[<color=yellow><b>$KEY_Use</b></color>] " + LocalisedText.Get("text_zipline_ride", aimed.Path.Length.ToString("0"), direction));
+        if (ropes.Count > 1)
+          s_text.Append("\n<color=#c0c0c0>" + LocalisedText.Get("text_zipline_rope_of", (index + 1).ToString(), ropes.Count.ToString()) + "</color>");
+      }
+      int room = MainConfig.ziplineMaxRopesPerPost.Value;
+      // Offered only while the post has room for another rope.
+      if (ropes.Count < room)
+        s_text.Append("\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] $text_zipline_take_rope");
+      else
+        s_text.Append("\n<color=#c0c0c0>" + (room == 1 ? LocalisedText.Get("text_zipline_slot_used") : LocalisedText.Get("text_zipline_slots_used", room.ToString())) + "</color>");
+      return Localization.instance.Localize(s_text.ToString());
+    }
+    catch (Exception ex)
+    {
+      // Fall back to the name alone if anything fails.
+      ZiplineMessages.LogDebug("Zipline hover text failed: " + ex.Message);
+      return Localization.instance.Localize(Name);
+    }
+  }
+
+  // Alt-use handles a carried rope, plain use starts a ride, holding does nothing.
+  public bool Interact(Humanoid user, bool hold, bool alt)
+  {
+    if (hold)
+      return false;
+    Player player = user as Player;
+    if (player == null || player != Player.m_localPlayer || !IsValid || !MainConfig.enableZiplines.Value)
+      return false;
+    try
+    {
+      if (alt)
+        return RopeCarry.AltInteract(this, player);
+      if (RopeCarry.Active)
+      {
+        if (RopeCarry.IsSource(this))
+          ZiplineMessages.Say(player, "$text_zipline_holding_this",
+            "$text_zipline_holding_this_short", MessageHud.MessageType.Center);
+        else
+          ZiplineMessages.Say(player, "$text_zipline_tie_hint",
+            "$text_zipline_tie_hint_short", MessageHud.MessageType.Center);
+        return false;
+      }
+      ZiplineRope rope = PickRope(GetRopes(s_ropes), out _);
+      if (rope == null)
+      {
+        ZiplineMessages.Say(player, "$text_zipline_no_rope",
+          "$text_zipline_no_rope_short", MessageHud.MessageType.Center);
+        return false;
+      }
+      if (!ZiplineRider.TryStart(player, this, rope, out string problem) && !string.IsNullOrEmpty(problem))
+        ZiplineMessages.Say(player, problem, problem, MessageHud.MessageType.Center);
+      // Returns false even when a ride starts.
+      return false;
+    }
+    catch (Exception ex)
+    {
+      ZiplineMessages.LogWarning("Zipline interaction failed: " + ex);
+      return false;
+    }
+  }
+
+  public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+}
