@@ -105,7 +105,8 @@ namespace CorewoodFortified
                 // Create and add custom pieces
                 PrefabManager.OnVanillaPrefabsAvailable += LoadCoreWoodFortified;
                 // Apply all the harmony patches
-                harmony = Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly(), PluginGUID);
+                harmony = new Harmony(PluginGUID);
+                harmony.PatchAll(Assembly.GetExecutingAssembly());
                 // The soft dependency may be absent; this call is given the same Harmony instance
                 // that holds the mod's patches.
                 EasyRelocateCompat.Apply(harmony);

@@ -62,6 +62,81 @@ internal sealed partial class GroundTrapGrass : MonoBehaviour
         }
     }
 
+    // The distance between two grass points on the cover:
+    private const float GrassSpacing = 0.5f;
+
+    /// <summary>
+    /// Adds the grass of every clutter type that grows on the cover, sampled over its square at
+    /// the cover top. Returns whether anything was built.
+    /// </summary>
+    private bool Build()
+    {
+        ClutterSystem clutter = ClutterSystem.instance;
+        Heightmap heightmap = null;
+
+        foreach (Heightmap patch in Heightmap.GetAllHeightmaps())
+        {
+            if (patch.IsPointInside(transform.position, 0f))
+            {
+                heightmap = patch;
+                break;
+            }
+        }
+
+        // Without the clutter system or ground under the trap there is nothing to grow from.
+        if (!clutter || !heightmap)
+        {
+            return false;
+        }
+
+        // The grass covers the frame too, where there is one:
+        float half = m_trap.m_frameHalfSize > 0f ? m_trap.m_frameHalfSize : m_trap.m_halfSize;
+        int steps = Mathf.Max(1, Mathf.CeilToInt(half * 2f / GrassSpacing));
+        bool built = false;
+
+        foreach (ClutterSystem.Clutter kind in clutter.m_clutter)
+        {
+            if (!kind.m_enabled || !kind.m_prefab)
+            {
+                continue;
+            }
+
+            List<Vector3> points = new List<Vector3>();
+
+            for (int z = 0; z <= steps; z++)
+            {
+                for (int x = 0; x <= steps; x++)
+                {
+                    Vector3 local = new Vector3(-half + (x * 2f * half / steps), m_trap.m_coverTop,
+                        -half + (z * 2f * half / steps));
+                    Vector3 point = transform.TransformPoint(local);
+
+                    if (Grows(clutter, kind, point, heightmap))
+                    {
+                        points.Add(point);
+                    }
+                }
+            }
+
+            // A renderer is only made for a type that grows somewhere on the cover.
+            InstanceRenderer instances = points.Count > 0 ? AddRenderer(clutter, kind, transform) : null;
+
+            if (!instances)
+            {
+                continue;
+            }
+
+            foreach (Vector3 point in points)
+            {
+                instances.AddInstance(point, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
+            }
+
+            built = true;
+        }
+
+        return built;
+    }
+
     /// <summary>
     /// Whether one clutter type grows at the given point, by the same checks
     /// <see cref="ClutterSystem"/> makes.

@@ -225,7 +225,7 @@ public class ZiplineRider : MonoBehaviour, IDoodadController
         Vector3 feet = path.B - path.A;
         feet.y = 0f;
         RideVisuals.MarkRiding(player, true, feet.sqrMagnitude > 0.0001f ? feet.normalized : player.transform.forward,
-            MainConfig.ziplineHangHeight.Value, keepHands: hanging);
+            MainConfig.ziplineHangHeight.Value, hands: hanging);
         StartSound();
 
         ZiplineMessages.Say(player, "$text_zipline_controls",
