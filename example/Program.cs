@@ -33,10 +33,14 @@ internal static class Program
             System.Console.WriteLine($"{prefab.name}: {Localization.instance.Localize(piece.m_name)} [{station}] {requirements}");
         }
 
-        ItemDrop ball = ObjectDB.instance.GetItemPrefab("mm_cannon_ball").GetComponent<ItemDrop>();
-        Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item == ball);
-        System.Console.WriteLine($"Item {ball.name}: {Localization.instance.Localize(ball.m_itemData.m_shared.m_name)} " +
-            $"[{recipe.m_craftingStation.name}] " + string.Join(", ", recipe.m_resources.Select(r => $"{r.m_amount} {r.m_resItem.name}")));
+        GameObject ball = ObjectDB.instance.GetItemPrefab("mm_cannon_ball");
+        if (ball)
+        {
+            ItemDrop item = ball.GetComponent<ItemDrop>();
+            Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item == item);
+            System.Console.WriteLine($"Item {ball.name}: {Localization.instance.Localize(item.m_itemData.m_shared.m_name)} " +
+                $"[{recipe.m_craftingStation.name}] " + string.Join(", ", recipe.m_resources.Select(r => $"{r.m_amount} {r.m_resItem.name}")));
+        }
         return 0;
     }
 }
