@@ -143,7 +143,7 @@ internal static class CannonBall
             shown = Object.Instantiate(visual.gameObject, projectile.transform, false);
             shown.name = "cannon_ball_visual";
             // The model is moved so its mesh centre sits at the projectile's origin.
-            MeshFilter? mesh = shown.GetComponentInChildren<MeshFilter>();
+            MeshFilter? mesh = shown.GetComponentInChildren<MeshFilter>(true);
             if (mesh && mesh.sharedMesh)
             {
                 // Example: a mesh centre 0.3 in front of the projectile origin moves the model

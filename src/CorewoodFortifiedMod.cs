@@ -13,7 +13,7 @@ namespace CorewoodFortified
     [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
     // The Easy Relocate plugin is optional, so it is a soft dependency.
-    [BepInDependency("ExampleModder.EasyRelocate", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(EasyRelocateCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
     public class CorewoodFortifiedMod : BaseUnityPlugin
     {

@@ -119,7 +119,7 @@ internal sealed partial class GroundTrapGrass : MonoBehaviour
             }
 
             // A renderer is only made for a type that grows somewhere on the cover.
-            InstanceRenderer instances = points.Count > 0 ? AddRenderer(clutter, kind, transform) : null;
+            InstanceRenderer instances = points.Count > 0 ? AddRenderer(clutter, kind, m_trap.m_cover.transform) : null;
 
             if (!instances)
             {

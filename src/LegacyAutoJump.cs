@@ -27,6 +27,25 @@ internal static class MonoUpdatersPatch
     }
 }
 
+[HarmonyPatch(typeof(AutoJumpLedge))]
+internal static class AutoJumpLedgePatch
+{
+    [HarmonyPrefix]
+    [HarmonyPatch(nameof(AutoJumpLedge.OnTriggerStay))]
+    private static bool OnTriggerStayPrefix(AutoJumpLedge __instance, Collider collider)
+    {
+        // The stairs' ledges lift a touching character here instead of the game's ledge handling;
+        // every other ledge keeps the game's.
+        var character = collider.GetComponent<Character>();
+        if (!character || !LadderManager.IsEligibleLadder(__instance))
+        {
+            return true;
+        }
+        LegacyAutoJump.OnAutoJump(__instance, character);
+        return false;
+    }
+}
+
 internal static class LegacyAutoJump
 {
     private static bool _hasAutoJumped;

@@ -219,7 +219,7 @@ internal sealed class OrganCannon : MonoBehaviour
         turret.m_turretBodyUnarmed = AddChild(root, "_cannon_unarmed", Vector3.zero).gameObject;
         turret.m_eye = AddChild(body, "_cannon_eye", muzzleCentre).gameObject;
         // The turret uses a CircleProjector here to show its range; Apply sets its radius.
-        AddChild(root, "_cannon_marker", Vector3.zero).gameObject.AddComponent<CircleProjector>();
+        turret.m_marker = AddChild(root, "_cannon_marker", Vector3.zero).gameObject.AddComponent<CircleProjector>();
 
         turret.m_ammoType = AmmoType;
         turret.m_defaultAmmo = null;

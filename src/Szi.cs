@@ -208,8 +208,8 @@ public class ZiplineAnchor : MonoBehaviour, Hoverable, Interactable
       return; // moved less than 5 cm
     // Advance this either way, so the next move is measured from here.
     m_knownPoint = now;
-    if (RopeCarry.Active && RopeCarry.From == this)
-      RopeCarry.FromPoint = now; // the drag in progress picks it up too
+    if (RopeCarry.Active && RopeCarry.From == this && (now - was).sqrMagnitude <= 0.16f)
+      RopeCarry.FromPoint = now; // the drag in progress picks up a shift within 0.4 m; RopeCarry drops it on a bigger one
     // Non-owners still track the new point, so a later move is measured correctly if ownership
     // changes.
     if (!m_nview.IsOwner())

@@ -143,9 +143,7 @@ namespace CorewoodFortified
         }
 
         var texture = new Texture2D( Size, Size, TextureFormat.RGBA32, false );
-        // Assumes the model has a parent; a root model would throw here and fall into the catch,
-        // giving no icon.
-        texture.name = "CWChain_icon_" + model.transform.parent.name;
+        texture.name = "CWChain_icon_" + ( model.transform.parent ? model.transform.parent : model.transform ).name;
         texture.SetPixels( pixels );
         texture.Apply();
 

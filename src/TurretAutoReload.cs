@@ -129,8 +129,8 @@ namespace CorewoodFortified
 			}
 
 			// The chest's owner does the taking
-			best.m_nview.InvokeRPC(RpcTakeAmmo, m_nview.GetZDO().m_uid, bestAmmo, space);
 			m_waitingUntil = Time.time + ReplyTimeout;
+			best.m_nview.InvokeRPC(RpcTakeAmmo, m_nview.GetZDO().m_uid, bestAmmo, space);
 		}
 
 		// The first allowed ammo in the chest, limited to the loaded type when there is one.

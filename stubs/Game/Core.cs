@@ -119,7 +119,8 @@ public static class Utils
     // acceleration and slows down near the goal by the deacceleration, never below minDegreesDelta.
     public static Quaternion RotateTorwardsSmooth(Quaternion from, Quaternion to, Quaternion last, float maxDegreesDelta, float acceleration, float deacceleration, float minDegreesDelta)
     {
-        float lastStep = Quaternion.Angle(last, from);
+        // Measured on the facing, which keeps steps under Quaternion.Angle's 0.16 degree resolution.
+        float lastStep = Vector3.Angle(last * Vector3.forward, from * Vector3.forward);
         float left = Quaternion.Angle(from, to);
         float step = Mathf.Min(maxDegreesDelta, lastStep + maxDegreesDelta * acceleration * Time.fixedDeltaTime);
         step = Mathf.Min(step, left * deacceleration * Time.fixedDeltaTime);

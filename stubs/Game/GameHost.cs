@@ -2,8 +2,8 @@
 using System.IO;
 using UnityEngine;
 
-// Host API: starts the game once: network, databases, localisation, the flat ground, the game
-// prefabs and a local player at the origin with its camera. Later calls do nothing.
+// Host API: starts the game once: network, databases, localisation, the flat ground and its grass,
+// the game prefabs and a local player at the origin with its camera. Later calls do nothing.
 public static class GameHost
 {
     private static GameObject[] s_prefabs;
@@ -26,6 +26,7 @@ public static class GameHost
         main.AddComponent<ObjectDB>();
         main.AddComponent<ZoneSystem>();
         main.AddComponent<ZNetScene>();
+        Object.Instantiate(ZNetScene.instance.GetPrefab("_ClutterSystem"), main.transform);
 
         GameObject body = new GameObject("Player");
         body.layer = LayerMask.NameToLayer("character");
@@ -38,6 +39,22 @@ public static class GameHost
         Transform eye = new GameObject("EyePos").transform;
         eye.SetParent(body.transform, false);
         eye.localPosition = new Vector3(0f, 1.6f, 0f);
+        // The body's humanoid rig: each arm hangs from its shoulder; the equipment holds the right hand.
+        Animator rig = new GameObject("Visual").AddComponent<Animator>();
+        rig.isHuman = true;
+        rig.transform.SetParent(body.transform, false);
+        foreach (string side in new[] { "Left", "Right" })
+        {
+            Transform bone = rig.transform;
+            foreach ((string part, Vector3 at) in new[] { ("UpperArm", new Vector3(side == "Left" ? -0.2f : 0.2f, 1.45f, 0f)), ("LowerArm", new Vector3(0f, -0.28f, 0f)), ("Hand", new Vector3(0f, -0.25f, 0f)) })
+            {
+                Transform child = new GameObject(side + part).transform;
+                child.SetParent(bone, false);
+                child.localPosition = at;
+                bone = child;
+            }
+        }
+        body.AddComponent<VisEquipment>().m_rightHand = rig.transform.Find("RightUpperArm/RightLowerArm/RightHand");
         Player player = body.AddComponent<Player>();
         player.m_eye = eye;
         Player.m_localPlayer = player;
@@ -46,6 +63,13 @@ public static class GameHost
         view.transform.position = eye.position;
         view.AddComponent<Camera>();
         view.AddComponent<GameCamera>();
+
+        // The HUD: the crosshair and the build menu's piece description.
+        Hud hud = new GameObject("Hud").AddComponent<Hud>();
+        hud.m_crosshair = new GameObject("crosshair", typeof(RectTransform)).AddComponent<UnityEngine.UI.Image>();
+        hud.m_crosshair.transform.SetParent(hud.transform, false);
+        hud.m_pieceDescription = new GameObject("PieceDescription", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
+        hud.m_pieceDescription.transform.SetParent(hud.transform, false);
     }
 
     // The game's placeholder prefabs and items, loaded once from this assembly.

@@ -126,6 +126,7 @@ public class ZDO
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public Vector3 GetPosition() => m_position;
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
+    public Quaternion GetRotation() => m_rotation;
 
     public void SetPosition(Vector3 position)
     {

@@ -318,8 +318,20 @@ public class StaticTarget : MonoBehaviour
     public bool m_randomTarget = true;
 }
 
+// A ledge trigger: a character touching it is helped up and over it, along the ledge's forward.
 public class AutoJumpLedge : MonoBehaviour
 {
+    public float m_upVel = 1f;
+    public float m_forwardVel = 1f;
+
+    public void OnTriggerStay(Collider collider)
+    {
+        Character character = collider.GetComponent<Character>();
+        if (character)
+        {
+            character.OnAutoJump(transform.forward, m_upVel, m_forwardVel);
+        }
+    }
 }
 
 // Runs the game's batched per-step updates; the stand-in has none of its own.

@@ -68,6 +68,15 @@ public class Character : MonoBehaviour, IDestructible
     {
     }
 
+    // Jumps the character up and over a ledge: its body gets the ledge's forward and upward speed.
+    public void OnAutoJump(Vector3 dir, float upVel, float forwardVel)
+    {
+        if (m_body)
+        {
+            m_body.linearVelocity = dir * forwardVel + Vector3.up * upVel;
+        }
+    }
+
     public void Damage(HitData hit)
     {
         if (!IsDead())
@@ -151,6 +160,11 @@ public class Player : Humanoid
             return;
         }
         UpdateHover();
+        // Use lets go of what the player controls.
+        if (m_doodadController != null && ZInput.GetButtonDown("Use"))
+        {
+            StopDoodadControl();
+        }
         if (InPlaceMode())
         {
             UpdatePlacementGhost(false);

@@ -10,7 +10,8 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
-        public static float timeSinceLevelLoad => time;
+        public static float timeSinceLevelLoad => time - s_levelLoaded;
+        internal static float s_levelLoaded;
     }
 
     public static class Input
@@ -71,6 +72,9 @@ namespace UnityEngine
             World.RunPendingDestroys();
             Input.EndFrame();
         }
+
+        // Host API: a world is loaded now; Time.timeSinceLevelLoad counts from here.
+        public static void LoadLevel() => Time.s_levelLoaded = Time.time;
 
         public static void Run(float seconds, float deltaTime = 0.02f)
         {
