@@ -20,7 +20,8 @@ namespace CorewoodFortified
 			"sfx_close_fortified_cwf",
 			"sfx_oc_drawbridge_cwf"
 		};
-		private static bool s_largeDrawbridgePlaying;
+		// Null outside Door.SetState.
+		private static bool? s_largeDrawbridgePlaying;
 
 		[HarmonyPatch(typeof(ZNetScene), "Awake")]
 		private static class ZNetSceneAwakePatch
@@ -77,7 +78,7 @@ namespace CorewoodFortified
 			{
 				// The finalizer runs even when SetState throws, so the flag never leaks into
 				// sounds spawned by later doors.
-				s_largeDrawbridgePlaying = false;
+				s_largeDrawbridgePlaying = null;
 			}
 		}
 
@@ -87,15 +88,14 @@ namespace CorewoodFortified
 			private static void Postfix(ZSFX __instance)
 			{
 				string sfxName = Utils.GetPrefabName(__instance.gameObject);
-				// Only the three gate sounds are scaled; every other ZSFX keeps its own volume.
-				if (Array.IndexOf(GateSfxPrefabs, sfxName) < 0)
+				// Only the three gate sounds spawned by a door are scaled; every other ZSFX keeps its own volume.
+				if (Array.IndexOf(GateSfxPrefabs, sfxName) < 0 || s_largeDrawbridgePlaying == null)
 				{
 					return;
 				}
 
-				// Relies on the sound object being spawned inside Door.SetState; one spawned
-				// elsewhere always gets the gate volume.
-				__instance.SetVolumeModifier(s_largeDrawbridgePlaying
+				// Relies on the sound object being spawned inside Door.SetState.
+				__instance.SetVolumeModifier(s_largeDrawbridgePlaying.Value
 					? MainConfig.largeDrawbridgeSoundVolume.Value
 					: MainConfig.gateSoundVolume.Value);
 			}

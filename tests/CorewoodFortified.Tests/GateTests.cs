@@ -68,9 +68,9 @@ public class GateTests : GameTest
         Assert.Equal(0.3f, OpenVolume("mm_corewood_fortified_drawbridge", -115f));
         // The game's door sound is not one of the add-on's and keeps its own volume.
         Assert.Equal(1f, OpenVolume("mm_corewood_fortified_gates", -105f));
-        // Made outside Door.SetState, after a large drawbridge: the large drawbridge volume does not carry over.
+        // Made outside Door.SetState, after a large drawbridge: the sound is left alone.
         GameObject sfx = PrefabManager.Instance.GetPrefab("sfx_close_fortified_cwf");
-        Assert.Equal(0.3f, Volume(Spawned(() => Object.Instantiate(sfx, new Vector3(-145f, 0f, -135f), Quaternion.identity))));
+        Assert.Equal(1f, Volume(Spawned(() => Object.Instantiate(sfx, new Vector3(-145f, 0f, -135f), Quaternion.identity))));
     }
 
     [Fact]
