@@ -106,7 +106,7 @@ public class BallistaTests : GameTest
 
     private static string LastMessage => Me.m_messages.Last().Text;
 
-    private static GameObject Ghost => Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None).FirstOrDefault(go => go.name == "cwf_turret_ghost");
+    private static GameObject Ghost => Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None).FirstOrDefault(g => g.name == "cwf_turret_ghost");
 
     [Fact]
     public void SettingsApplyToPrefabAndPlacedBallistas()
@@ -130,7 +130,7 @@ public class BallistaTests : GameTest
                 Assert.NotEqual(8f, t.m_lookAcceleration);
             }
         }
-        Assert.Equal((30f, 8f, false), (turret.m_viewDistance, turret.m_lookAcceleration, turret.m_targetTamed));
+        Assert.Equal((MainConfig.turretRange.Value, 8f, false), (turret.m_viewDistance, turret.m_lookAcceleration, turret.m_targetTamed));
     }
 
     [Fact]
@@ -240,7 +240,6 @@ public class BallistaTests : GameTest
     [Fact]
     public void MoveKeyMovesBallistaToAimedSpot()
     {
-        System.Console.WriteLine($"DBG att={Me.IsAttached()} place={Me.InPlaceMode()} dead={Me.IsDead()} key={MainConfig.turretMoveKey.Value} en={MainConfig.enableTurrets.Value} mv={MainConfig.turretAllowMoving.Value} ward={PrivateArea.m_allAreas.Count} pos={Me.transform.position}");
         Turret turret = Place(new Vector3(140f, 0f, 20f));
         StandAndLook(new Vector3(140f, 0f, 16f), new Vector3(140f, 0.75f, 20f));
         Assert.EndsWith("\n[<color=yellow><b>U</b></color>] " + Localize("$text_turret_move"), turret.GetHoverText());

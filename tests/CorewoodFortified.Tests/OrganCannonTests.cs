@@ -250,7 +250,6 @@ public class OrganCannonTests : GameTest
                 Assert.False(TurretMover.Active);
             }
             Press(KeyCode.U);
-            System.Console.WriteLine($"DIAG hover={player.GetHoverObject()} attached={player.IsAttached()} place={player.InPlaceMode()} dead={player.IsDead()} key={MainConfig.turretMoveKey.Value} ward={PrivateArea.CheckAccess(cannon.transform.position, 0f, false, false)} inv={InventoryGui.IsVisible()} menu={Menu.IsVisible()} er={EasyRelocateCompat.Busy} pos={player.transform.position} cam={GameCamera.instance.transform.position} msgs={string.Join("|", player.m_messages.TakeLast(3))}");
             Assert.True(TurretMover.Active);
 
             view.rotation = Quaternion.LookRotation(to - player.m_eye.position);

@@ -9,6 +9,7 @@ public class TrapTests : GameTest
     public override void Dispose()
     {
         Me.transform.position = Vector3.zero;
+        Me.m_health = 100f;
         base.Dispose();
         ClearEffects();
         Assert.Equal(m_errors, FrameLoop.Errors.Count);
