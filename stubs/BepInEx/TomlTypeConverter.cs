@@ -82,12 +82,6 @@ namespace BepInEx.Configuration
         public KeyCode MainKey { get; }
         public IEnumerable<KeyCode> Modifiers => modifiers ?? Enumerable.Empty<KeyCode>();
 
-        public bool IsDown() => MainKey != KeyCode.None && UnityInput.Current.GetKeyDown(MainKey) && ModifiersHeld();
-        public bool IsPressed() => MainKey != KeyCode.None && UnityInput.Current.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && UnityInput.Current.GetKeyUp(MainKey) && ModifiersHeld();
-
-        private bool ModifiersHeld() => Modifiers.All(UnityInput.Current.GetKey);
-
         public string Serialize() => string.Join(" + ", Modifiers.Prepend(MainKey));
 
         // "U", "U + LeftShift"; a text that names no key reads as no shortcut.

@@ -12,7 +12,6 @@ namespace BepInEx
     {
         public bool GetKey(KeyCode key) => Input.GetKey(key);
         public bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
-        public bool GetKeyUp(KeyCode key) => Input.GetKeyUp(key);
 
         // Host entry: holds or releases a key, as UnityEngine.Input.SetKey does.
         public void SetKey(KeyCode key, bool down) => Input.SetKey(key, down);

@@ -360,7 +360,6 @@ public class InventoryGrid : MonoBehaviour
 
 public class InventoryGui : MonoBehaviour
 {
-    public static InventoryGui instance;
     private static Container s_container;
     private static bool s_visible;
 

@@ -33,8 +33,6 @@ namespace UnityEngine
         private Dictionary<string, Type> m_types;
         private int m_line;
 
-        public static AssetBundle LoadFromMemory(byte[] binary) => LoadFromStream(new MemoryStream(binary));
-
         public static AssetBundle LoadFromStream(Stream stream)
         {
             using var reader = new StreamReader(stream, Encoding.UTF8);
@@ -55,19 +53,8 @@ namespace UnityEngine
             return type.IsAssignableFrom(typeof(GameObject)) ? go : go.GetComponent(type);
         }
 
-        public string[] GetAllAssetNames() => m_assets.Where(a => !a.m_destroyed).Select(a => a.name.ToLowerInvariant()).ToArray();
-
         public T[] LoadAllAssets<T>() where T : Object =>
             m_assets.Where(a => !a.m_destroyed).Select(a => LoadAsset(a.name, typeof(T)) as T).Where(a => a != null).ToArray();
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-            {
-                m_assets.ForEach(DestroyImmediate);
-            }
-            DestroyImmediate(this);
-        }
 
         private void Parse(string text)
         {

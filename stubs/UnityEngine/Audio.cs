@@ -99,7 +99,6 @@ namespace UnityEngine
         public string name { get; set; } = "";
         public AnimatorControllerParameterType type { get; set; } = AnimatorControllerParameterType.Float;
         public int nameHash => Animator.StringToHash(name);
-        public float defaultFloat { get; set; }
         public bool defaultBool { get; set; }
     }
 
@@ -156,11 +155,6 @@ namespace UnityEngine
         public bool GetBool(int id) => Get(id, p => p.defaultBool);
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetBool(int id, bool value) => m_values[id] = value;
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public float GetFloat(int id) => Get(id, p => p.defaultFloat);
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public void SetFloat(int id, float value) => m_values[id] = value;
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
 
         private T Get<T>(int id, Func<AnimatorControllerParameter, T> fallback)
         {

@@ -21,9 +21,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_held.Contains(key) && !s_heldLastFrame.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !s_held.Contains(key) && s_heldLastFrame.Contains(key);
 
-        // Host API: presses or releases a key; GetKeyDown/GetKeyUp report it until the next frame ends.
+        // Host API: presses or releases a key; GetKeyDown reports a press until the next frame ends.
         public static void SetKey(KeyCode key, bool down)
         {
             if (down)

@@ -13,10 +13,6 @@ namespace UnityEngine
         private int m_layer;
         private readonly Transform m_transform;
 
-        public GameObject() : this("GameObject")
-        {
-        }
-
         public GameObject(string name) : this(name, false)
         {
         }
@@ -52,7 +48,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
 
         public bool activeInHierarchy
@@ -122,12 +117,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -170,19 +159,6 @@ namespace UnityEngine
                 }
             }
             return default;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_transform; t != null; t = t.m_parent)
-            {
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                {
-                    Collect(t.gameObject, list);
-                }
-            }
-            return list.ToArray();
         }
 
         private static void Collect<T>(GameObject go, List<T> list)
@@ -230,16 +206,11 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -274,8 +245,6 @@ namespace UnityEngine
 
         public void Invoke(string methodName, float time) => World.AddInvoke(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => World.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => World.s_invokes.RemoveAll(i => i.Target == this);
         public void CancelInvoke(string methodName) => World.s_invokes.RemoveAll(i => i.Target == this && i.Method == methodName);
-        public bool IsInvoking(string methodName) => World.s_invokes.Exists(i => i.Target == this && i.Method == methodName);
     }
 }

@@ -64,11 +64,9 @@ namespace UnityEngine
 
         public int value;
 
-        public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
 
         public static int GetMask(params string[] layerNames)
         {
@@ -140,17 +138,6 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-
-        internal override PhysicsShape Shape()
-        {
-            Bounds b = sharedMesh != null ? sharedMesh.bounds : default;
-            return PhysicsShape.Box(transform, b.center, b.extents);
-        }
-    }
-
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
@@ -188,7 +175,6 @@ namespace UnityEngine
         public Collider collider { get; }
         public Rigidbody rigidbody { get; }
         public Transform transform => rigidbody != null ? rigidbody.transform : collider.transform;
-        public GameObject gameObject => transform.gameObject;
     }
 
     public struct RaycastHit
@@ -197,8 +183,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Transform transform => rigidbody != null ? rigidbody.transform : collider?.transform;
     }
 
     public static class Physics
@@ -233,9 +217,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             List<RaycastHit> hits = Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction);
@@ -254,15 +235,6 @@ namespace UnityEngine
 
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Overlap(PhysicsShape.Box(center, halfExtents, orientation), layermask, queryTriggerInteraction).Count > 0;
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(PhysicsShape.Sphere(position, radius), layerMask, queryTriggerInteraction).Count > 0;
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlap(PhysicsShape.Sphere(position, radius), layerMask, queryTriggerInteraction).ToArray();
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(Overlap(PhysicsShape.Sphere(position, radius), layerMask, queryTriggerInteraction), results);
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Overlap(PhysicsShape.Box(center, halfExtents, orientation), mask, queryTriggerInteraction), results);

@@ -549,12 +549,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public sealed class LODGroup : Component

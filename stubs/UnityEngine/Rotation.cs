@@ -452,11 +452,8 @@ namespace UnityEngine
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-        public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-        public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
         public static bool operator !=(Color x, Color y) => !(x == y);
-        public static Color Lerp(Color x, Color y, float t) => x + new Color(y.r - x.r, y.g - x.g, y.b - x.b, y.a - x.a) * Mathf.Clamp01(t);
 
         public override bool Equals(object other) => other is Color c && this == c;
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -479,7 +476,6 @@ namespace UnityEngine
         }
 
         public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
         private static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
     }

@@ -4,12 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World,
-        Self,
-    }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform m_parent;
@@ -36,9 +30,6 @@ namespace UnityEngine
                 return t;
             }
         }
-
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
@@ -124,15 +115,8 @@ namespace UnityEngine
             set => rotation = Quaternion.FromToRotation(Vector3.right, value);
         }
 
-        public Vector3 up
-        {
-            get => rotation * Vector3.up;
-            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
-        }
-
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
@@ -147,7 +131,6 @@ namespace UnityEngine
             this.localRotation = localRotation;
         }
 
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -158,21 +141,6 @@ namespace UnityEngine
                 rotation = Quaternion.LookRotation(dir, worldUp);
             }
         }
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self)
-            {
-                localRotation = m_localRotation * q;
-            }
-            else
-            {
-                rotation = q * rotation;
-            }
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 

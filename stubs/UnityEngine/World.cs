@@ -24,7 +24,6 @@ namespace UnityEngine
         private static readonly List<(Object Obj, float Due)> s_pendingDestroy = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
         private static bool s_behavioursDirty;
-        private static int s_sequence;
 
         internal static void Register(GameObject go) => s_gameObjects.Add(go);
 
