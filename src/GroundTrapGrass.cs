@@ -4,7 +4,7 @@ using UnityEngine;
 namespace CorewoodFortified;
 
 /// <summary>
-/// Grass on the trap's cover, toggled from <see cref="MainConfig.groundTrapGrass"/>.
+/// Grass on the trap's cover and frame, toggled from <see cref="MainConfig.groundTrapGrass"/>.
 /// </summary>
 internal sealed partial class GroundTrapGrass : MonoBehaviour
 {
@@ -66,22 +66,15 @@ internal sealed partial class GroundTrapGrass : MonoBehaviour
     private const float GrassSpacing = 0.5f;
 
     /// <summary>
-    /// Adds the grass of every clutter type that grows on the cover, sampled over its square at
-    /// the cover top. Returns whether anything was built.
+    /// Adds the grass of every clutter type that grows on the cover and frame, sampled over their
+    /// square: on the cover at its top, under the cover so it hides with it; on the frame ring
+    /// round it at the frame top, under the frame so it stays while the trap runs. Returns whether
+    /// anything was built.
     /// </summary>
     private bool Build()
     {
         ClutterSystem clutter = ClutterSystem.instance;
-        Heightmap heightmap = null;
-
-        foreach (Heightmap patch in Heightmap.GetAllHeightmaps())
-        {
-            if (patch.IsPointInside(transform.position, 0f))
-            {
-                heightmap = patch;
-                break;
-            }
-        }
+        Heightmap heightmap = Heightmap.FindHeightmap(transform.position);
 
         // Without the clutter system or ground under the trap there is nothing to grow from.
         if (!clutter || !heightmap)
@@ -101,40 +94,55 @@ internal sealed partial class GroundTrapGrass : MonoBehaviour
                 continue;
             }
 
-            List<Vector3> points = new List<Vector3>();
+            List<Vector3> coverPoints = new List<Vector3>();
+            List<Vector3> framePoints = new List<Vector3>();
 
             for (int z = 0; z <= steps; z++)
             {
                 for (int x = 0; x <= steps; x++)
                 {
-                    Vector3 local = new Vector3(-half + (x * 2f * half / steps), m_trap.m_coverTop,
-                        -half + (z * 2f * half / steps));
-                    Vector3 point = transform.TransformPoint(local);
+                    float localX = -half + (x * 2f * half / steps);
+                    float localZ = -half + (z * 2f * half / steps);
+                    // Without a frame every point is on the cover.
+                    bool onCover = !m_trap.m_frame
+                        || (Mathf.Abs(localX) <= m_trap.m_halfSize && Mathf.Abs(localZ) <= m_trap.m_halfSize);
+                    Vector3 point = transform.TransformPoint(new Vector3(localX,
+                        onCover ? m_trap.m_coverTop : m_trap.m_frameTop, localZ));
 
                     if (Grows(clutter, kind, point, heightmap))
                     {
-                        points.Add(point);
+                        (onCover ? coverPoints : framePoints).Add(point);
                     }
                 }
             }
 
-            // A renderer is only made for a type that grows somewhere on the cover.
-            InstanceRenderer instances = points.Count > 0 ? AddRenderer(clutter, kind, m_trap.m_cover.transform) : null;
-
-            if (!instances)
-            {
-                continue;
-            }
-
-            foreach (Vector3 point in points)
-            {
-                instances.AddInstance(point, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
-            }
-
-            built = true;
+            built |= Plant(clutter, kind, coverPoints, m_trap.m_cover.transform);
+            built |= Plant(clutter, kind, framePoints, m_trap.m_frame);
         }
 
         return built;
+    }
+
+    /// <summary>
+    /// Puts one clutter type's points into a renderer under the given part. Returns whether any
+    /// were planted.
+    /// </summary>
+    private bool Plant(ClutterSystem clutter, ClutterSystem.Clutter kind, List<Vector3> points, Transform parent)
+    {
+        // A renderer is only made for a type that grows somewhere on the part.
+        InstanceRenderer instances = points.Count > 0 ? AddRenderer(clutter, kind, parent) : null;
+
+        if (!instances)
+        {
+            return false;
+        }
+
+        foreach (Vector3 point in points)
+        {
+            instances.AddInstance(point, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
+        }
+
+        return true;
     }
 
     /// <summary>

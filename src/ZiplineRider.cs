@@ -202,7 +202,7 @@ public class ZiplineRider : MonoBehaviour, IDoodadController
         string animation = MainConfig.ziplineRideAnimation.Value;
         bool hanging = string.IsNullOrEmpty(animation) || animation == "hang";
         // "hang", "none" or an empty setting all use the missing animation name, so the current
-        // pose is kept. Only "hang" and empty keep the hands on the rope, through keepHands.
+        // pose is kept. Only "hang" and empty keep the hands on the rope, through hands.
         if (hanging || animation == "none") animation = NoAnimation;
         player.AttachStart(transform, start, hideWeapons: true, isBed: false, onShip: false, animation,
             Vector3.zero, null);
@@ -398,11 +398,11 @@ public class ZiplineRider : MonoBehaviour, IDoodadController
         // Past the start offset, any time held at the post is cleared.
         if (m_s > StartOffset) { m_pinnedAtStart = 0f; return false; }
 
-        // Sliding back into the post faster than 0.3 m/s ends the ride at once. A slow drift back
-        // is held there instead.
+        // Sliding back into the post faster than 0.3 m/s ends the ride at once, keeping the speed for
+        // the push off. A slow drift back is held there instead.
         bool reversing = m_v < -0.3f;
         m_s = StartOffset;
-        if (m_v < 0f) m_v = 0f;
+        if (m_v < 0f && !reversing) m_v = 0f;
         // Held at the post: the rider comes off after half a second there without pulling forward.
         bool hangingAtPost = m_v <= 0.05f && m_input.z <= 0.1f && along < 0f;
         m_pinnedAtStart = hangingAtPost ? m_pinnedAtStart + dt : 0f;

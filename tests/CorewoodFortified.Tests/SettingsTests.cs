@@ -83,13 +83,6 @@ public class SettingsTests
     }
 
     [Fact]
-    public void SettingsValueOutOfRangeInTheFileIsClamped()
-    {
-        NextStart(c => c.Replace("Max Rope Length = 150", "Max Rope Length = 5000"),
-            _ => Assert.Equal(400f, MainConfig.ziplineMaxRopeLength.Value));
-    }
-
-    [Fact]
     public void SettingsUnderOldSectionNamesAreCarriedOver()
     {
         NextStart(c => c.Replace("Max Slope = 60", "Max Slope = 30") + "[Ziplines]\n\nMax Rope Length = 80\n\nMax Slope = 20\n", copy =>

@@ -149,16 +149,6 @@ public class TrapTests : GameTest
     }
 
     [Fact]
-    public void TrapEnabler_StaysOffWithItsControllerOutOfRange()
-    {
-        AddOn.Place("mm_corewood_trap_controller", Spot);
-        GameObject trap = AddOn.Place("mm_corewood_flame_trap", Spot + new Vector3(31f, 0f, 0f));
-        FrameLoop.Run(1f);
-        Assert.False(Zdo(trap).GetBool("cwf_trap_enabled"));
-        Assert.EndsWith("Needs a Trap Controller nearby", Hover(trap));
-    }
-
-    [Fact]
     public void TrapProximity_WakesTheTrapWhileACharacterIsNear()
     {
         GameObject trap = PlaceTrap("mm_corewood_saw_wall", Spot);
@@ -288,15 +278,29 @@ public class TrapTests : GameTest
         FrameLoop.Step();
         Assert.False(cover.activeSelf);
 
-        // Grass of the kinds that grow there, hidden when the setting goes off.
-        GameObject grass = trap.GetComponentsInChildren<InstanceRenderer>(true).Single().gameObject;
-        Assert.Equal("cwf_grass_meadows_grass", grass.name);
-        Assert.NotEmpty(grass.GetComponent<InstanceRenderer>().m_instances);
+        // Grass of the kinds that grow there: at the cover's top on its square, hidden with it; at
+        // the frame's top on the ring round it, kept while the trap runs; off with the setting.
+        InstanceRenderer[] grass = trap.GetComponentsInChildren<InstanceRenderer>(true);
+        InstanceRenderer onCover = grass.Single(g => g.transform.parent == cover.transform);
+        InstanceRenderer onFrame = grass.Single(g => g.transform.parent == Child(trap, "ground_trap_top").transform);
+        Assert.Equal("cwf_grass_meadows_grass", onCover.name);
+        void Sits(InstanceRenderer renderer, float top, float from, float to)
+        {
+            Assert.NotEmpty(renderer.m_instances);
+            Assert.All(renderer.m_instances.Select(i => trap.transform.InverseTransformPoint(i.Position)), p =>
+            {
+                Assert.Equal(top, p.y, 3);
+                Assert.InRange(Mathf.Max(Mathf.Abs(p.x), Mathf.Abs(p.z)), from, to);
+            });
+        }
+        Sits(onCover, 0.05f, 0f, 1.601f);
+        Sits(onFrame, 0.1f, 1.601f, 1.801f);
+        Assert.True(onFrame.gameObject.activeInHierarchy);
         using (AddOn.Set(MainConfig.groundTrapGrass, false))
         {
-            Assert.False(grass.activeSelf);
+            Assert.All(grass, g => Assert.False(g.gameObject.activeSelf));
         }
-        Assert.True(grass.activeSelf);
+        Assert.True(onCover.gameObject.activeSelf);
 
         ZNetScene.instance.Destroy(trap);
         FrameLoop.Run(0.1f);

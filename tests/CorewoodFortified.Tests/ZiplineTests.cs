@@ -236,6 +236,26 @@ public class ZiplineTests : GameTest
     }
 
     [Fact]
+    public void SlidingBackIntoTheStartPostPushesTheRiderBack()
+    {
+        GameObject[] p = Posts(B + new Vector3(0f, 10f, 0f));
+        Tie(p[0], p[1]);
+        Walk(A + new Vector3(1f, 0f, -1f));
+        Me.Interact(p[0], false, false);
+        Rigidbody carrier = ZiplineRider.Current.GetComponent<Rigidbody>();
+        for (int i = 0; i < 200 && Me.IsAttached(); i++)
+        {
+            FrameLoop.Step();
+        }
+        Assert.False(Me.IsAttached());
+        float v = carrier.linearVelocity.magnitude;
+        Assert.InRange(v, 1f, 3f);
+        Assert.Equal(0f, Me.GetVelocity().y);
+        Assert.Equal(-v, Me.GetVelocity().x, 3);
+        NoErrors();
+    }
+
+    [Fact]
     public void GrabRopeInMidAir()
     {
         GameObject[] p = Posts(B);
