@@ -116,9 +116,19 @@ namespace CorewoodFortified
 
     private void Release( Transform rider, Rider state )
     {
-      // A body that has already been parented elsewhere is left where it is.
-      if( rider == null || rider.parent != m_anchor )
+      if( rider == null )
         return;
+      // A body that has already been parented elsewhere is left where it is. If it stepped over to
+      // another platform, that one puts it back, when it steps off, where this one would have.
+      if( rider.parent != m_anchor )
+      {
+        foreach( ParentPlatform platform in s_platforms )
+        {
+          if( platform.m_riders.TryGetValue( rider, out Rider other ) && other.OriginalParent == m_anchor )
+            other.OriginalParent = state.OriginalParent;
+        }
+        return;
+      }
 
       rider.SetParent( state.OriginalParent != null ? state.OriginalParent : null );
       var rb = rider.GetComponent<Rigidbody>();

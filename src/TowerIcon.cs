@@ -143,13 +143,13 @@ namespace CorewoodFortified
         }
 
         var texture = new Texture2D( Size, Size, TextureFormat.RGBA32, false );
+        s_made.Add( texture );
         texture.name = "CWChain_icon_" + ( model.transform.parent ? model.transform.parent : model.transform ).name;
         texture.SetPixels( pixels );
         texture.Apply();
 
         var sprite = Sprite.Create( texture, new Rect( 0f, 0f, Size, Size ), new Vector2( 0.5f, 0.5f ), 100f );
         sprite.name = texture.name;
-        s_made.Add( texture );
         s_made.Add( sprite );
         return sprite;
       }

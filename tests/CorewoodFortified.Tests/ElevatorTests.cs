@@ -175,6 +175,19 @@ public class ElevatorTests : GameTest
         FrameLoop.Step();
         Assert.Null(crate.transform.parent);
         Assert.True(crate);
+
+        // Over from one platform to the next and off that one: the rider goes back to the world.
+        Elevator("mm_corewood_fortified_wall_elevator", new Vector3(-80f, 0f, -140f));
+        Transform second = Elevator("mm_corewood_fortified_wall_elevator", new Vector3(-78f, 0f, -140f)).Platform;
+        foreach (float x in new[] { -80.5f, -79f, -78f })
+        {
+            crate.transform.position = new Vector3(x, 0.4f, -139.5f);
+            FrameLoop.Step();
+        }
+        Assert.Same(second, crate.transform.parent.parent);
+        crate.transform.position += Vector3.right * 5f;
+        FrameLoop.Step();
+        Assert.Null(crate.transform.parent);
         Assert.Empty(FrameLoop.Errors);
     }
 
