@@ -60,7 +60,7 @@ internal sealed class GroundTrap : MonoBehaviour, ITrapTargets
         // still counts.
         return Mathf.Abs(local.x) <= m_halfSize
             && Mathf.Abs(local.z) <= m_halfSize
-            && local.y >= -m_digDepth - SmallestDig
+            && local.y >= -m_digDepth - SpringBelow
             && local.y <= SpringAbove;
     }
 
