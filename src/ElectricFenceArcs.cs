@@ -20,6 +20,7 @@ internal sealed class ElectricFenceArcs : MonoBehaviour
 	private const float FlickerChance = 0.2f;	// the chance one redraw is missed, blinking the bolt
 	private const float GlowWidth = 0.1f;
 	private const float CoreWidth = 0.018f;
+	private const float ClusterTolerance = 0.1f;	// crosswise, as a fraction of the beam length
 	private static readonly Color GlowColor = new Color(0.15f, 1f, 0.25f, 0.55f);
 	private static readonly Color CoreColor = new Color(0.8f, 1f, 0.8f, 1f);
 	private static readonly string[] ShaderNames = {
@@ -247,7 +248,7 @@ internal sealed class ElectricFenceArcs : MonoBehaviour
 		int length = size.x >= size.y && size.x >= size.z ? 0 : size.y >= size.z ? 1 : 2;
 		// Cluster tolerance is 10% of the beam length, so with 3 m beams, vertices within 0.3 m
 		// crosswise belong to the same beam.
-		float tolerance = size[length] * GlowWidth;
+		float tolerance = size[length] * ClusterTolerance;
 		// the beams all run along the same axis, find the separate ones by clustering
 		// the crosswise positions
 		List<(Vector3 sum, int count, float min, float max)> centers = new List<(Vector3, int, float, float)>();
