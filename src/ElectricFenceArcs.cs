@@ -336,7 +336,7 @@ internal sealed class ElectricFenceArcs : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Adds the arc lines to a fence controller piece, if it has beam meshes.
+	/// Adds the arc lines to an electric fence piece, if it has beam meshes.
 	/// </summary>
 	public static void AddTo(GameObject piece)
 	{
