@@ -91,7 +91,7 @@ namespace CorewoodFortified
                 return "";
             }
             bool hasController = false;
-            bool allOff = false;
+            bool anyOn = false;
             foreach (FenceController controller in FenceController.s_all)
             {
                 if (!controller || !controller.InRange(transform.position))
@@ -106,11 +106,11 @@ namespace CorewoodFortified
                 hasController = true;
                 // Set when any controller in range is not switched off but also not live; the
                 // fence then shows as having no power instead of inactive.
-                allOff |= !controller.IsTurnedOff();
+                anyOn |= !controller.IsTurnedOff();
             }
             string status = !hasController
                 ? "\n$text_fence_needs_controller"
-                : allOff ? " ($text_fence_no_power)" : " ($piece_guardstone_inactive)";
+                : anyOn ? " ($text_fence_no_power)" : " ($piece_guardstone_inactive)";
             return Localization.instance.Localize(m_piece.m_name + status);
         }
 

@@ -211,16 +211,16 @@ internal sealed class FenceController : MonoBehaviour, Hoverable, Interactable
 	public string GetHoverText()
 	{
 		ShowAreaMarker();
-		string hover = GetHoverName();
+		string pieceName = GetHoverName();
 		// Without access only the name is shown, not the power or the controls.
 		if (!PrivateArea.CheckAccess(transform.position))
 		{
-			return Localization.instance.Localize(hover + "\n$piece_noaccess");
+			return Localization.instance.Localize(pieceName + "\n$piece_noaccess");
 		}
-		string power = IsTurnedOff() ? "$text_trap_controller_off" : IsLive() ? "$piece_guardstone_active" : "$text_fence_no_power";
+		string state = IsTurnedOff() ? "$text_trap_controller_off" : IsLive() ? "$piece_guardstone_active" : "$text_fence_no_power";
 		string verb = IsTurnedOff() ? "$piece_guardstone_activate" : "$piece_guardstone_deactivate";
 		int eitr = CountEitr();
-		return Localization.instance.Localize(hover + " (" + power + ")" +
+		return Localization.instance.Localize(pieceName + " (" + state + ")" +
 			"\n$item_eitr: " + eitr + "\n" + PowerLine(eitr) +
 			"\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open" +
 			"\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] " + verb);

@@ -163,23 +163,23 @@ internal sealed class TrapController : MonoBehaviour, Hoverable, Interactable
     {
         ShowAreaMarker();
 
-        string reason = GetHoverName();
+        string pieceName = GetHoverName();
 
         if (!MainConfig.enableTraps.Value)
         {
-            return Localization.instance.Localize(reason + "\n$text_traps_disabled");
+            return Localization.instance.Localize(pieceName + "\n$text_traps_disabled");
         }
 
         // The hover check does not flash the ward, because hover text is asked for every frame.
         if (!PrivateArea.CheckAccess(transform.position, 0f, flash: false, wardCheck: false))
         {
-            return Localization.instance.Localize(reason + "\n$piece_noaccess");
+            return Localization.instance.Localize(pieceName + "\n$piece_noaccess");
         }
 
         string state = IsTurnedOff() ? "$text_trap_controller_off" : "$piece_guardstone_active";
         string hint = IsTurnedOff() ? "$piece_guardstone_activate" : "$piece_guardstone_deactivate";
 
-        return Localization.instance.Localize($"{reason} ({state})\n" +
+        return Localization.instance.Localize($"{pieceName} ({state})\n" +
                                               $"[<color=yellow><b>$KEY_Use</b></color>] {hint}");
     }
 
