@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Jotunn;
 using UnityEngine;
 
 namespace CorewoodFortified
@@ -128,7 +127,7 @@ namespace CorewoodFortified
             return 0f;
         }
 
-        public static void AddTo(UnityEngine.GameObject piece, EffectList switchEffect)
+        public static void AddTo(GameObject piece, EffectList switchEffect)
         {
             if (!TrapEnabler.FindEnabledObject(piece.transform))
             {

@@ -6,7 +6,7 @@ namespace CorewoodFortified;
 /// <summary>
 /// Grass on the trap's cover and frame, toggled from <see cref="MainConfig.groundTrapGrass"/>.
 /// </summary>
-internal sealed partial class GroundTrapGrass : MonoBehaviour
+internal sealed class GroundTrapGrass : MonoBehaviour
 {
     private GroundTrap m_trap;
     private ZNetView m_nview;

@@ -50,7 +50,7 @@ internal sealed class TrapLoopSound : MonoBehaviour
     {
         // The loop follows whether the _enabled object is really shown, fading over 0.3 s when it
         // turns off.
-        LoopingSound.Update(m_sound, m_enabledObject.activeInHierarchy, m_soundVolume * (this.m_volumeConfig != null ? this.m_volumeConfig.Value : 1f), SoundFadeOut);
+        LoopingSound.Update(m_sound, m_enabledObject.activeInHierarchy, m_soundVolume * (m_volumeConfig != null ? m_volumeConfig.Value : 1f), SoundFadeOut);
     }
 
     public static void AddTo(GameObject piece, string soundPrefabName, ConfigEntry<float> volumeConfig, float pitch = 1f)
