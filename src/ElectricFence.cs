@@ -30,7 +30,7 @@ namespace CorewoodFortified
             // s_all.
             s_all.Add(this);
             // The random start spreads the fences' polling across the half-second interval.
-            InvokeRepeating("CheckState", UnityEngine.Random.Range(0f, CheckInterval), CheckInterval);
+            InvokeRepeating(nameof(CheckState), UnityEngine.Random.Range(0f, CheckInterval), CheckInterval);
         }
 
         private void Update()
@@ -133,7 +133,7 @@ namespace CorewoodFortified
             {
                 // A fence without the child still gets the component, but CheckState never toggles
                 // anything.
-                Jotunn.Logger.LogWarning("[CorewoodFortified] " + piece.name + " has no '_enabled' child, it will never be live.");
+                Jotunn.Logger.LogWarning("[CorewoodFortified] " + piece.name + " has no '" + EnabledChild + "' child, it will never be live.");
             }
             piece.AddComponent<ElectricFence>().m_switchEffect = switchEffect;
         }
