@@ -21,7 +21,7 @@ namespace CorewoodFortified
     private static readonly int s_handleTime = "elevatorHandleTime".GetStableHashCode();
 
     // Whether the platform is on its way rather than resting at a marker.
-    public bool m_canMove = true;
+    public bool m_moving = true;
 
     private const float SoundFadeOut = 0.3f;
     /// <summary>
@@ -99,7 +99,7 @@ namespace CorewoodFortified
         // MoveTowards measures traveled in metres from the rest marker, so the trip time is
         // distance divided by speed: 6 m at 2 m/s takes 3 s.
         transform.position = Vector3.MoveTowards( m_points[rest].position, m_points[target].position, traveled );
-        m_canMove = true;
+        m_moving = true;
       }
     }
 
@@ -107,13 +107,13 @@ namespace CorewoodFortified
     {
       // The time is stamped only on the step from moving to stopped, so repeated calls while
       // resting don't push the delay further out.
-      if( m_canMove )
+      if( m_moving )
         m_stoppedTime = Time.time;
-      m_canMove = false;
+      m_moving = false;
     }
 
     /// <summary>Whether the platform has been resting long enough to be called again by stepping on it.</summary>
-    public bool CanAutoTrigger() => !m_canMove && Time.time - m_stoppedTime >= AutoTriggerDelay;
+    public bool CanAutoTrigger() => !m_moving && Time.time - m_stoppedTime >= AutoTriggerDelay;
 
     /// <summary>The marker nearest in height to a point, used to work out where a switch sits.</summary>
     public int GetNearestStop( float y )
@@ -181,7 +181,7 @@ namespace CorewoodFortified
       // The start time comes from the network clock, which all peers share, so elapsed time agrees
       // across them.
       zdo.Set( s_startTime, now );
-      m_canMove = true;
+      m_moving = true;
       return true;
     }
 
