@@ -7,7 +7,7 @@ namespace CorewoodFortified
   internal sealed class Elevator : MonoBehaviour
   {
     // The marker the platform stopped last at, kept on its zdo.
-    public static readonly int m_elevatorPosition = "elevatorPosition".GetStableHashCode();
+    public static readonly int s_position = "elevatorPosition".GetStableHashCode();
 
     /// <summary>
     /// Trip state lives on the zdo so every peer reads the same values; the target is -1 while
@@ -54,7 +54,7 @@ namespace CorewoodFortified
       {
         // The stored marker is clamped in case the piece now has fewer stops than when it was
         // saved.
-        rest = Mathf.Clamp( m_nview.GetZDO().GetInt( Elevator.m_elevatorPosition, 0 ),
+        rest = Mathf.Clamp( m_nview.GetZDO().GetInt( s_position, 0 ),
           0, m_points.Length - 1 );
         CreateSound();
       }
@@ -90,7 +90,7 @@ namespace CorewoodFortified
         {
           // Only the owner writes the arrival; other peers keep showing the target position until
           // that write reaches them.
-          zdo.Set( Elevator.m_elevatorPosition, target, false );
+          zdo.Set( s_position, target, false );
           zdo.Set( Elevator.s_target, -1, false );
         }
       }
@@ -172,7 +172,7 @@ namespace CorewoodFortified
       // Ownership is claimed first so this peer's writes are the ones kept, and later the owner is
       // the one that records the arrival.
       m_nview.ClaimOwnership();
-      zdo.Set( m_elevatorPosition, rest, false );
+      zdo.Set( s_position, rest, false );
       zdo.Set( s_reverse, reverse );
       // Speed is stored with the trip so every peer works out the same position even if their own
       // settings differ.
@@ -216,7 +216,7 @@ namespace CorewoodFortified
     /// metres of 'distance' towards marker 'target', which is -1 when there is no trip.</summary>
     private void ReadState( ZDO zdo, out int rest, out int target, out float traveled, out float distance )
     {
-      rest = Mathf.Clamp( zdo.GetInt( Elevator.m_elevatorPosition, 0 ), 0, m_points.Length - 1 );
+      rest = Mathf.Clamp( zdo.GetInt( s_position, 0 ), 0, m_points.Length - 1 );
       target = zdo.GetInt( s_target, -1 );
       traveled = 0f;
       distance = 0f;
