@@ -91,7 +91,7 @@ namespace CorewoodFortified
           // Only the owner writes the arrival; other peers keep showing the target position until
           // that write reaches them.
           zdo.Set( s_position, target, false );
-          zdo.Set( Elevator.s_target, -1, false );
+          zdo.Set( s_target, -1, false );
         }
       }
       else

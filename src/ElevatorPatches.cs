@@ -26,10 +26,10 @@ namespace CorewoodFortified
           return;
         // All three collections are filtered so the pieces disappear both from the list of
         // available pieces and from every category tab.
-        __instance.m_availablePieces.RemoveWhere( ElevatorPatches.IsElevator );
-        __instance.m_enabledPieces.RemoveWhere( ElevatorPatches.IsElevator );
-        foreach( System.Collections.Generic.List<Piece> list in __instance.m_availablePiecesByCategory )
-          list.RemoveAll( ElevatorPatches.IsElevator );
+        __instance.m_availablePieces.RemoveWhere( IsElevator );
+        __instance.m_enabledPieces.RemoveWhere( IsElevator );
+        foreach( List<Piece> list in __instance.m_availablePiecesByCategory )
+          list.RemoveAll( IsElevator );
       }
     }
   }
