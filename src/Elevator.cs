@@ -209,7 +209,7 @@ namespace CorewoodFortified
       if( zdo.GetInt( s_handleStop, -1 ) != stop )
         return -1f;
       // Ticks are 100 ns, so 10,000,000 of them make one second.
-      return (float)( ( ZNet.instance.GetTime().Ticks - zdo.GetLong( s_handleTime, 0L ) ) / 10000000.0 );
+      return (float)( ( ZNet.instance.GetTime().Ticks - zdo.GetLong( s_handleTime, 0L ) ) / (double)TimeSpan.TicksPerSecond );
     }
 
     /// <summary>Where the current trip stands: from marker 'rest' it has travelled 'traveled'
@@ -227,7 +227,7 @@ namespace CorewoodFortified
         return;
       }
 
-      double elapsed = ( ZNet.instance.GetTime().Ticks - zdo.GetLong( s_startTime, 0L ) ) / 10000000.0;
+      double elapsed = ( ZNet.instance.GetTime().Ticks - zdo.GetLong( s_startTime, 0L ) ) / (double)TimeSpan.TicksPerSecond;
       // Elapsed time is not allowed to go negative when a peer's clock reads slightly behind the
       // start time.
       traveled = (float)System.Math.Max( 0d, elapsed ) * zdo.GetFloat( s_speed, MainConfig.elevatorSpeed.Value );
