@@ -116,7 +116,7 @@ namespace CorewoodFortified
             string name = piece.gameObject.name;
             // Matches prefab names exactly, so renamed or cloned pieces are never removed.
             return (name == TurretPrefab && !MainConfig.enableTurrets.Value)
-                || (name == "mm_corewood_organ_cannon" && !MainConfig.enableOrganCannon.Value);
+                || (name == OrganCannon.PrefabName && !MainConfig.enableOrganCannon.Value);
         }
     }
 }
