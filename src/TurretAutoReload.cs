@@ -211,7 +211,7 @@ namespace CorewoodFortified
 				if (owner != 0) {
 					ZRoutedRpc.instance.InvokeRoutedRPC(owner, m_nview.GetZDO().m_uid, RpcPassAmmo, ammo, count);
 				} else {
-					DropBolts(ammo, count);
+					DropAmmo(ammo, count);
 				}
 			}
 		}
@@ -221,7 +221,7 @@ namespace CorewoodFortified
 			if (m_nview.IsOwner()) {
 				LoadAmmo(ammo, count);
 			} else if (count > 0) {
-				DropBolts(ammo, count);
+				DropAmmo(ammo, count);
 			}
 		}
 
@@ -254,11 +254,11 @@ namespace CorewoodFortified
 
 			// What did not fit is dropped at the turret
 			if (count > added) {
-				DropBolts(ammo, count - added);
+				DropAmmo(ammo, count - added);
 			}
 		}
 
-		private void DropBolts(string ammo, int count)
+		private void DropAmmo(string ammo, int count)
 		{
 			GameObject prefab = ZNetScene.instance.GetPrefab(ammo);
 			ItemDrop itemDrop = prefab ? prefab.GetComponent<ItemDrop>() : null;
