@@ -157,10 +157,8 @@ namespace CorewoodFortified
 					return;
 				}
 
-				Container container = __instance;
-
-				s_containers.Add(container);
-				container.m_nview.Register<ZDOID, string, int>(RpcTakeAmmo, (sender, turretId, ammo, amount) => RPC_TakeAmmo(container, sender, turretId, ammo, amount));
+				s_containers.Add(__instance);
+				__instance.m_nview.Register<ZDOID, string, int>(RpcTakeAmmo, (sender, turretId, ammo, amount) => RPC_TakeAmmo(__instance, sender, turretId, ammo, amount));
 			}
 		}
 
