@@ -42,7 +42,7 @@ namespace CorewoodFortified
         private static float s_scroll;
         private static bool s_readingScroll;
         private static float s_quietUntil;
-        private static Bounds s_body;
+        private static Bounds s_solidBounds;
         private static LineRenderer s_line;
         private static LineRenderer s_fromRing;
         private static LineRenderer s_toRing;
@@ -168,7 +168,7 @@ namespace CorewoodFortified
             s_scroll = 0f;
             s_valid = false;
             s_tinted = -1;
-            s_body = SolidBounds(turret);
+            s_solidBounds = SolidBounds(turret);
             s_ghost = MakeGhost(turret);
             MakeLines();
             Hud.HidePieceSelection();
@@ -307,14 +307,14 @@ namespace CorewoodFortified
             }
             // Zero height means SolidBounds found no solid colliders above the foot, so the
             // overlap test is skipped.
-            if (s_body.size.y <= 0f)
+            if (s_solidBounds.size.y <= 0f)
             {
                 return true;
             }
-            Vector3 centre = at + rotation * s_body.center;
+            Vector3 centre = at + rotation * s_solidBounds.center;
             // The box is shrunk to 90% so merely touching the floor or a wall does not count as
             // blocked.
-            Vector3 halfExtents = s_body.extents * 0.9f;
+            Vector3 halfExtents = s_solidBounds.extents * 0.9f;
             int count = Physics.OverlapBoxNonAlloc(centre, halfExtents, s_overlaps, rotation, s_blockMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < count; i++)
             {
