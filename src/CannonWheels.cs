@@ -70,9 +70,9 @@ internal sealed class CannonWheels : MonoBehaviour
         comp.m_neck = neck;
         foreach (Transform wheel in wheels)
         {
-            Bounds body = OrganCannon.MeshBounds(neck, wheel);
+            Bounds bounds = OrganCannon.MeshBounds(neck, wheel);
             // Y and z are taken as the rolling radius, since the axle lies along the neck's x.
-            float radius = Mathf.Max(body.extents.y, body.extents.z);
+            float radius = Mathf.Max(bounds.extents.y, bounds.extents.z);
             if (radius < 0.01f)
             {
                 // The lists stay the same length because the skip happens before anything is
@@ -96,7 +96,7 @@ internal sealed class CannonWheels : MonoBehaviour
             // Wheel angle per degree of yaw is the wheel's side offset over its radius, with the
             // sign set by which side it is on. Example: x = 1.5, radius 0.5 gives -3 degrees per
             // degree of yaw.
-            comp.m_ratios.Add(-body.center.x / radius);
+            comp.m_ratios.Add(-bounds.center.x / radius);
         }
     }
 }
