@@ -50,7 +50,6 @@ internal sealed class HomingBolt : MonoBehaviour
         // Once the target falls behind, the bolt never turns back toward it.
         if (Vector3.Dot(velocity, toTarget) <= 0f)
         {
-            // The target is behind the bolt: stop steering for good.
             enabled = false;
             return;
         }

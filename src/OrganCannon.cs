@@ -188,7 +188,6 @@ internal sealed class OrganCannon : MonoBehaviour
 
         // The pitch body sits on the yaw axis at the height of the barrels.
         Vector3 pitchAxis = axis;
-        // The body sits on the yaw axis but is raised to the barrels' height.
         pitchAxis.y = root.InverseTransformPoint(barrels.position).y;
         Transform body = AddChild(root, "_cannon_body", pitchAxis);
 
