@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
@@ -133,13 +134,13 @@ namespace CorewoodFortified
         /// <summary>
         /// Every tower loaded, maintained in Awake/OnDestroy.
         /// </summary>
-        public static readonly System.Collections.Generic.List<ChainTower> All =
-            new System.Collections.Generic.List<ChainTower>();
+        public static readonly List<ChainTower> All =
+            new List<ChainTower>();
 
         #region Properties
 
-        private static readonly System.Collections.Generic.Dictionary<UnityEngine.AudioClip, float> s_quietStarts =
-            new System.Collections.Generic.Dictionary<UnityEngine.AudioClip, float>();
+        private static readonly Dictionary<AudioClip, float> s_quietStarts =
+            new Dictionary<AudioClip, float>();
 
         private const string WinchRpc  = "CWChain_Winch";
         private const string UnlinkRpc = "CWChain_Unlink";
