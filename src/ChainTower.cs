@@ -696,7 +696,7 @@ namespace CorewoodFortified
                 : 0f;
             // Revolutions per unit of height: the whole chain length over one drum's
             // circumference.
-            float revPerMetre = lead != null
+            float revPerRun = lead != null
                 ? lead.Travel / DrumCircumference
                 : 0f;
             if (m_drum != null)
@@ -704,7 +704,7 @@ namespace CorewoodFortified
                 // Negative angle times the rest rotation: the turn is applied about the axis
                 // stored in Awake, on top of the modelled pose.
                 m_drum.localRotation =
-                    Quaternion.AngleAxis(-height * revPerMetre * 360f, m_drumAxis) * m_drumRest;
+                    Quaternion.AngleAxis(-height * revPerRun * 360f, m_drumAxis) * m_drumRest;
             }
 
             // Turning, for the sound: the height shown is moving rather than asking where
