@@ -188,10 +188,9 @@ namespace CorewoodFortified
 
             // The span is built of at most 64 gaps.
             float spacing = ChainSettings.MeshSpacing;
-            // Columns are counted as gaps: a 20 m span at 1.25 m spacing gives 16 gaps and 17
-            // columns, with at least 2 gaps.
-            int columns = Mathf.Clamp(Mathf.RoundToInt(m_width / spacing), 2, 64);
-            m_columns = columns + 1;
+            // A 20 m span at 1.25 m spacing gives 16 gaps and 17 columns, with at least 2 gaps.
+            int gaps = Mathf.Clamp(Mathf.RoundToInt(m_width / spacing), 2, 64);
+            m_columns = gaps + 1;
             m_ground = new float[m_columns];
             m_bottom = new float[m_columns];
             m_top = new float[m_columns];
@@ -206,13 +205,13 @@ namespace CorewoodFortified
             float clearWater = m_water + ChainSettings.RaisedClearance;
             for (int column = 0; column < m_columns; column++)
             {
-                float fraction = (float)column / columns;
+                float fraction = (float)column / gaps;
                 float ground = Ground(m_portA + flat * (m_width * fraction));
                 float target = Mathf.Lerp(m_portA.y, m_portB.y, fraction);
                 // A parabolic dip of sag * 4 * f * (1 - f), deepest at the middle; it never takes
                 // the top below the water clearance unless the straight line between ports is
                 // already lower.
-                float raised = column == 0 ? m_portA.y : column == columns ? m_portB.y
+                float raised = column == 0 ? m_portA.y : column == gaps ? m_portB.y
                     : Mathf.Max(target - sag * 4f * fraction * (1f - fraction), Mathf.Min(target, clearWater));
                 // Whatever the water, the top stays at least 0.3 m above the ground.
                 raised = Mathf.Max(raised, ground + 0.3f);
@@ -220,7 +219,7 @@ namespace CorewoodFortified
                 float lowered = Mathf.Min(raised - 0.3f, ground + 0.1f);
                 // Lowered, the top comes down to within 0.25 m of the bottom wire, except at the
                 // pinned end columns.
-                float running = column == 0 || column == columns ? raised : Mathf.Min(raised, lowered + 0.25f);
+                float running = column == 0 || column == gaps ? raised : Mathf.Min(raised, lowered + 0.25f);
                 m_ground[column] = ground - m_portA.y;
                 m_top[column] = raised - m_portA.y;
                 m_bottom[column] = lowered - m_portA.y;
@@ -231,10 +230,10 @@ namespace CorewoodFortified
             }
 
             // The number of rows is capped so the whole net stays within the node budget.
-            int linksPerHull = Mathf.Max(2, Mathf.Min(MaxRows, MaxNodes / m_columns - 1));
+            int linksPerColumn = Mathf.Max(2, Mathf.Min(MaxRows, MaxNodes / m_columns - 1));
             // Rows follow the deepest gap between the wires: 6 m at 1.25 m spacing gives
             // ceil(4.55) = 5 links and 6 rows, at least 3 rows.
-            rows = Mathf.Clamp(Mathf.CeilToInt(deepest / spacing - 1f / 4f), 2, linksPerHull) + 1;
+            rows = Mathf.Clamp(Mathf.CeilToInt(deepest / spacing - 1f / 4f), 2, linksPerColumn) + 1;
             m_rows = rows;
             int nodes = m_columns * m_rows;
 
@@ -250,7 +249,7 @@ namespace CorewoodFortified
             int last = rows - 1;
             for (int column = 0; column < m_columns; column++)
             {
-                float x = m_width * column / columns;
+                float x = m_width * column / gaps;
                 for (int row = 0; row < rows; row++)
                 {
                     int node = column * rows + row;
@@ -259,7 +258,7 @@ namespace CorewoodFortified
                     m_rest[node] = new Vector3(x, Mathf.Lerp(m_bottom[column], m_top[column], (float)row / last), 0f);
                     // The bottom row, the top row and both end columns are pinned; the top row is
                     // driven by the winch in Step rather than simulated.
-                    m_pinned[node] = row == 0 || row == last || column == 0 || column == columns;
+                    m_pinned[node] = row == 0 || row == last || column == 0 || column == gaps;
                     m_vertical[node] = m_horizontal[node] = Quaternion.identity;
                 }
             }
