@@ -398,7 +398,7 @@ namespace CorewoodFortified
                     Mathf.Min(m_ground[box], m_ground[box + 1]));
                 float topEnd = Mathf.Min(m_top[box], m_top[box + 1]);
                 // The sheet reaches 1.5 m below the lowest ground under the gap.
-                float ahead = deep - 1.5f;
+                float bottom = deep - 1.5f;
                 m_segmentTop[box] = topEnd;
                 m_segmentLeft[box] = left;
                 m_segmentRight[box] = right;
@@ -406,28 +406,28 @@ namespace CorewoodFortified
                 // the largest over all gaps is used.
                 m_drop = Mathf.Max(m_drop, topEnd - (deep - 0.6f));
 
-                GameObject collider = new GameObject("box" + box);
-                collider.layer = blocker;
-                collider.transform.SetParent(holder.transform, false);
-                collider.transform.localPosition = new Vector3((left + right) * 0.5f, (topEnd + ahead) * 0.5f, 0f);
-                BoxCollider body = collider.AddComponent<BoxCollider>();
+                GameObject boxObject = new GameObject("box" + box);
+                boxObject.layer = blocker;
+                boxObject.transform.SetParent(holder.transform, false);
+                boxObject.transform.localPosition = new Vector3((left + right) * 0.5f, (topEnd + bottom) * 0.5f, 0f);
+                BoxCollider solid = boxObject.AddComponent<BoxCollider>();
                 // 0.1 m wider than the gap so neighbouring boxes overlap and leave no seam.
-                body.size = new Vector3(right - left + 0.1f, topEnd - ahead, BarrierThickness);
-                m_boxes[box] = body;
+                solid.size = new Vector3(right - left + 0.1f, topEnd - bottom, BarrierThickness);
+                m_boxes[box] = solid;
                 // A second collider on layer 'hitbox', so the net can be struck.
-                GameObject deckShape = new GameObject("hitbox");
-                deckShape.layer = hitbox;
-                deckShape.transform.SetParent(collider.transform, false);
-                m_hitboxes[box] = deckShape.AddComponent<BoxCollider>();
-                m_hitboxes[box].size = body.size;
+                GameObject hitObject = new GameObject("hitbox");
+                hitObject.layer = hitbox;
+                hitObject.transform.SetParent(boxObject.transform, false);
+                m_hitboxes[box] = hitObject.AddComponent<BoxCollider>();
+                m_hitboxes[box].size = solid.size;
 
                 // And in the layer the game puts everything that may be walked on, switched on only
                 // while the player is within reach of the wires.
                 GameObject climb = new GameObject("climb");
                 climb.layer = walkable;
-                climb.transform.SetParent(collider.transform, false);
+                climb.transform.SetParent(boxObject.transform, false);
                 m_climbBoxes[box] = climb.AddComponent<BoxCollider>();
-                m_climbBoxes[box].size = body.size;
+                m_climbBoxes[box].size = solid.size;
                 m_climbBoxes[box].enabled = false;
             }
             // Clamped at zero so the barrier never rises when the net is lowered.
