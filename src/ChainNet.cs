@@ -783,10 +783,10 @@ namespace CorewoodFortified
         {
             // A link only resists being stretched; shorter than its length, it is left alone.
             Vector3 delta = m_pos[b] - m_pos[a];
-            float distance = delta.sqrMagnitude;
+            float sqrDistance = delta.sqrMagnitude;
             // Squared lengths are compared, so the square root is taken only when a link is
             // overstretched.
-            if (distance <= length * length)
+            if (sqrDistance <= length * length)
             {
                 return;
             }
@@ -795,7 +795,7 @@ namespace CorewoodFortified
             {
                 return;
             }
-            float current = Mathf.Sqrt(distance);
+            float current = Mathf.Sqrt(sqrDistance);
             // The overstretch along the link: a 1.5 m gap held to 1.26 m gives a correction of
             // 0.24 m, split between the two ends when neither is pinned.
             Vector3 correction = delta * ((current - length) / current);
