@@ -44,23 +44,23 @@ internal static class NetMesh
         }
 
         // Bone index of the first row bone, one past the last column bone.
-        int endBones = rest.Length;
+        int rowBones = rest.Length;
         for (int r = 0; r < rows; r++)
         {
             for (int c = 0; c + 1 < columns; c++)
             {
-                links += Segment(builder, weights, rest, c * rows + r, (c + 1) * rows + r, endBones, r == 0 || r == rows - 1, coarse);
+                links += Segment(builder, weights, rest, c * rows + r, (c + 1) * rows + r, rowBones, r == 0 || r == rows - 1, coarse);
             }
         }
 
         Mesh mesh = builder.ToMesh("CWChain_net");
         mesh.boneWeights = weights.ToArray();
-        Matrix4x4[] bindposes = new Matrix4x4[endBones * 2];
-        for (int v = 0; v < endBones; v++)
+        Matrix4x4[] bindposes = new Matrix4x4[rowBones * 2];
+        for (int v = 0; v < rowBones; v++)
         {
             // Both bones of a point share a bind pose that moves it from its rest position to the
             // origin.
-            bindposes[v] = bindposes[endBones + v] = Matrix4x4.Translate(-rest[v]);
+            bindposes[v] = bindposes[rowBones + v] = Matrix4x4.Translate(-rest[v]);
         }
 
         mesh.bindposes = bindposes;
@@ -72,7 +72,7 @@ internal static class NetMesh
     {
         MeshBuilder builder = new MeshBuilder { UvPerMetre = 1f };
         List<BoneWeight> weights = new List<BoneWeight>();
-        int endBones = rest.Length;
+        int rowBones = rest.Length;
         for (int c = 0; c < columns; c++)
         {
             for (int r = 0; r + 1 < rows; r++)
@@ -85,16 +85,16 @@ internal static class NetMesh
         {
             for (int c = 0; c + 1 < columns; c++)
             {
-                Bar(builder, weights, rest, c * rows + r, (c + 1) * rows + r, endBones, r == 0 || r == rows - 1 ? width * 1.6f : width);
+                Bar(builder, weights, rest, c * rows + r, (c + 1) * rows + r, rowBones, r == 0 || r == rows - 1 ? width * 1.6f : width);
             }
         }
 
         Mesh mesh = builder.ToMesh("CWChain_netfar");
         mesh.boneWeights = weights.ToArray();
-        Matrix4x4[] bindposes = new Matrix4x4[endBones * 2];
-        for (int v = 0; v < endBones; v++)
+        Matrix4x4[] bindposes = new Matrix4x4[rowBones * 2];
+        for (int v = 0; v < rowBones; v++)
         {
-            bindposes[v] = bindposes[endBones + v] = Matrix4x4.Translate(-rest[v]);
+            bindposes[v] = bindposes[rowBones + v] = Matrix4x4.Translate(-rest[v]);
         }
 
         mesh.bindposes = bindposes;
@@ -148,19 +148,19 @@ internal static class NetMesh
         // The link count is rounded to the pitch, with at least one, and the spacing is stretched
         // so links fill the run exactly. 1 m at pitch 0.26 gives 4 links of 0.25 m.
         int count = Mathf.Max(1, Mathf.RoundToInt(length / pitch));
-        float span = length / count;
+        float spacing = length / count;
         int path = heavy ? 10 : (coarse ? 6 : 8);
         int sides = heavy ? 5 : (coarse ? 3 : 4);
         for (int i = 0; i < count; i++)
         {
-            Vector3 center = pa + along * ((i + 0.5f) * span);
+            Vector3 center = pa + along * ((i + 0.5f) * spacing);
             // Links lie alternately in two perpendicular planes, so neighbours interlock.
             Vector3 tilt = i % 2 == 0 ? across : normal;
             // Each link is 1.55 times the spacing, so neighbours overlap.
-            float longLength = span * 1.55f;
-            float longWidth = longLength * (heavy ? 0.64f : 0.6f);
-            float longWire = longLength * (heavy ? 0.2f : 0.17f);
-            for (int v = builder.Link(center, along, tilt, longLength, longWidth, longWire, path, sides); v < builder.Count; v++)
+            float linkLength = spacing * 1.55f;
+            float linkWidth = linkLength * (heavy ? 0.64f : 0.6f);
+            float linkWire = linkLength * (heavy ? 0.2f : 0.17f);
+            for (int v = builder.Link(center, along, tilt, linkLength, linkWidth, linkWire, path, sides); v < builder.Count; v++)
             {
                 // Each vertex is blended between the bones of both ends by where it lies along the segment.
                 float t = Mathf.Clamp01(Vector3.Dot(builder.Vertices[v] - pa, along) / length);
