@@ -196,7 +196,6 @@ namespace CorewoodFortified
             m_top = new float[m_columns];
             m_low = new float[m_columns];
 
-            int rows;
             Travel = 0f;
             float deepest = 0f;
             // Mid-span sag of 3.5% of the span, at most 1.5 m: 0.7 m for a 20 m span.
@@ -233,7 +232,7 @@ namespace CorewoodFortified
             int linksPerColumn = Mathf.Max(2, Mathf.Min(MaxRows, MaxNodes / m_columns - 1));
             // Rows follow the deepest gap between the wires: 6 m at 1.25 m spacing gives
             // ceil(4.55) = 5 links and 6 rows, at least 3 rows.
-            rows = Mathf.Clamp(Mathf.CeilToInt(deepest / spacing - 1f / 4f), 2, linksPerColumn) + 1;
+            int rows = Mathf.Clamp(Mathf.CeilToInt(deepest / spacing - 1f / 4f), 2, linksPerColumn) + 1;
             m_rows = rows;
             int nodes = m_columns * m_rows;
 

@@ -613,18 +613,16 @@ namespace CorewoodFortified
             float from = m_net != null ? m_net.ShownHeight : Height();
 
             float target;
-            bool raising;
-            float seconds;
             if (order == Raise)
                 target = 1f;
             else if (order == Lower)
                 target = 0f;
             else
                 target = Target > 0.5f ? 0f : 1f;
-            raising = target > 0.5f;
+            bool raising = target > 0.5f;
 
             // Written with the order, so every client runs the chain for the same time.
-            seconds = KnownTravel(out _) ? RunSeconds(raising) : 0f;
+            float seconds = KnownTravel(out _) ? RunSeconds(raising) : 0f;
 
             var zdo = m_nview.GetZDO();
             zdo.Set(FromKey, from);
