@@ -153,7 +153,7 @@ internal sealed class MeshBuilder
             float step = (i + 0.5f) * 2f * Mathf.PI / pathPoints;
             float cosine = Mathf.Cos(step);
             float sine = Mathf.Sin(step);
-            Vector3 axis = along * (cosine * span + Mathf.Sign(cosine) * stretch) + across * (sine * span);
+            Vector3 pathPoint = along * (cosine * span + Mathf.Sign(cosine) * stretch) + across * (sine * span);
             // The wire tube points outward from the link's centre line, not along the true curve
             // normal.
             Vector3 push = (along * cosine + across * sine).normalized;
@@ -161,7 +161,7 @@ internal sealed class MeshBuilder
             {
                 float angle = j * 2f * Mathf.PI / wireSides;
                 Vector3 direction = push * Mathf.Cos(angle) + radial * Mathf.Sin(angle);
-                Vertex(center + axis + direction * (wire * 0.5f), direction, new Vector2((float)i / pathPoints, (float)j / wireSides));
+                Vertex(center + pathPoint + direction * (wire * 0.5f), direction, new Vector2((float)i / pathPoints, (float)j / wireSides));
             }
         }
 
