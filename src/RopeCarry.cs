@@ -78,8 +78,7 @@ namespace CorewoodFortified
             }
             // Matches by position within 0.4 m when the post object was lost, for example after
             // unloading, so a reloaded copy of the same post still counts as the source.
-            float dist = 0.4f;
-            return (anchor.RopePoint - FromPoint).sqrMagnitude <= dist * dist;
+            return (anchor.RopePoint - FromPoint).sqrMagnitude <= ZiplineRope.EndTolerance * ZiplineRope.EndTolerance;
         }
 
         /// <summary>Use is pressed on a looped post: start a carried rope, or
@@ -556,7 +555,6 @@ namespace CorewoodFortified
                 s_postCheckRan = true;
                 try
                 {
-                    float dist = 0.4f;
                     // Catches a post object whose network view went invalid without SourceUnloaded
                     // being called.
                     if (From != null && !From.IsValid)
@@ -565,13 +563,13 @@ namespace CorewoodFortified
                     }
                     if (From == null)
                     {
-                        From = ZiplineAnchor.FindAt(FromPoint, dist);
+                        From = ZiplineAnchor.FindAt(FromPoint, ZiplineRope.EndTolerance);
                     }
                     s.SourceLoaded = From != null;
                     s.SourceRemoved = SourceRemoved();
                     if (s.SourceLoaded)
                     {
-                        s.SourceMoved = (From.RopePoint - FromPoint).sqrMagnitude > dist * dist;
+                        s.SourceMoved = (From.RopePoint - FromPoint).sqrMagnitude > ZiplineRope.EndTolerance * ZiplineRope.EndTolerance;
                         s_misses = 0;
                     }
                     else

@@ -76,7 +76,7 @@ public class ZiplineAnchor : MonoBehaviour, Hoverable, Interactable
     // enumerated.
     s_moved.Clear();
     foreach (ZiplineRope rope in ZiplineRope.All)
-      if (rope != null && rope.Path != null && rope.Path.HasEnd(was, 0.4f))
+      if (rope != null && rope.Path != null && rope.Path.HasEnd(was, ZiplineRope.EndTolerance))
         s_moved.Add(rope);
     foreach (ZiplineRope rope in s_moved)
     {
@@ -225,7 +225,7 @@ public class ZiplineAnchor : MonoBehaviour, Hoverable, Interactable
     result.Clear();
     Vector3 point = RopePoint;
     foreach (ZiplineRope rope in ZiplineRope.All)
-      if (rope != null && rope.Path != null && rope.Path.HasEnd(point, 0.4f))
+      if (rope != null && rope.Path != null && rope.Path.HasEnd(point, ZiplineRope.EndTolerance))
         result.Add(rope);
     return result;
   }

@@ -105,7 +105,7 @@ public class ZiplineRider : MonoBehaviour, IDoodadController
         // A loaded far end with no post at it means the connection is already gone, so the ride does
         // not start at all. An unloaded far post cannot be checked, so the ride goes ahead.
         if (ZNetScene.instance != null && ZNetScene.instance.IsAreaReady(farEnd)
-            && ZiplineAnchor.FindAt(farEnd, 0.4f) == null)
+            && ZiplineAnchor.FindAt(farEnd, ZiplineRope.EndTolerance) == null)
         {
             error = "$text_zipline_not_tied_far";
             return false;
@@ -438,7 +438,7 @@ public class ZiplineRider : MonoBehaviour, IDoodadController
             m_nextScan = Time.time + 0.5f;
             // The far post may be unloaded at the start, so it is searched for again until found.
             // Its colliders are then ignored so it cannot block the arrival.
-            ZiplineAnchor far = ZiplineAnchor.FindAt(m_farEnd, 0.4f);
+            ZiplineAnchor far = ZiplineAnchor.FindAt(m_farEnd, ZiplineRope.EndTolerance);
             if (far != null)
             {
                 IgnoreCollidersOf(far.gameObject);
@@ -601,7 +601,7 @@ public class ZiplineRider : MonoBehaviour, IDoodadController
     private static bool ByPost(Vector3 end, Vector3 other, out Vector3 spot)
     {
         spot = end;
-        ZiplineAnchor anchor = ZiplineAnchor.FindAt(end, 0.4f);
+        ZiplineAnchor anchor = ZiplineAnchor.FindAt(end, ZiplineRope.EndTolerance);
         if (anchor == null || ZoneSystem.instance == null) return false;
 
         // The post's foot, from its colliders when there are any, else the post's own position.
