@@ -321,7 +321,7 @@ namespace CorewoodFortified
         {
             problem = null;
             // The rider hangs at least 2.3 m below the rope, whatever the setting.
-            float hang = Mathf.Max(MainConfig.ziplineHangHeight.Value, 2.3f);
+            float hang = Mathf.Max(MainConfig.ziplineHangHeight.Value, ZiplineRider.ClearanceHang);
             float length = path.Length;
             // The end zones scale with length but never exceed 3 m. For example, a 10 m rope skips
             // 2 m at each end and a 30 m rope skips 3 m.
