@@ -222,7 +222,7 @@ namespace CorewoodFortified
         private static bool SourceRemoved()
         {
             return !s_fromId.IsNone()
-                && (object)ZDOMan.instance != null
+                && ZDOMan.instance != null
                 && ZDOMan.instance.GetZDO(s_fromId) == null;
         }
 
