@@ -222,9 +222,9 @@ public class ZiplineRider : MonoBehaviour, IDoodadController
 
         // This is always the A-to-B direction, whichever way the ride goes. It falls back to the
         // player's facing when the posts stand directly above each other.
-        Vector3 feet = path.B - path.A;
-        feet.y = 0f;
-        RideVisuals.MarkRiding(player, true, feet.sqrMagnitude > 0.0001f ? feet.normalized : player.transform.forward,
+        Vector3 axis = path.B - path.A;
+        axis.y = 0f;
+        RideVisuals.MarkRiding(player, true, axis.sqrMagnitude > 0.0001f ? axis.normalized : player.transform.forward,
             MainConfig.ziplineHangHeight.Value, hands: hanging);
         StartSound();
 
@@ -484,8 +484,8 @@ public class ZiplineRider : MonoBehaviour, IDoodadController
 
         RestoreCollisions();
 
-        Rigidbody player = p.m_body;
-        if (player != null && !p.IsDead())
+        Rigidbody body = p.m_body;
+        if (body != null && !p.IsDead())
         {
             Vector3 along = new Vector3(m_tangent.x, 0f, m_tangent.z).normalized;
             switch (reason)
@@ -493,15 +493,15 @@ public class ZiplineRider : MonoBehaviour, IDoodadController
                 case EndReason.LetGo:
                     // Letting go keeps the full three-dimensional speed along the rope, capped at
                     // 18 m/s, so the player flies on.
-                    player.linearVelocity = m_tangent * Mathf.Clamp(m_v, -18f, 18f);
+                    body.linearVelocity = m_tangent * Mathf.Clamp(m_v, -18f, 18f);
                     break;
                 case EndReason.Arrived:
                     // Arriving at either end leaves only a gentle level push off the rope, at most
                     // 3 m/s. Interrupted leaves the velocity unchanged.
-                    player.linearVelocity = along * Mathf.Min(Mathf.Abs(m_v), 3f);
+                    body.linearVelocity = along * Mathf.Min(Mathf.Abs(m_v), 3f);
                     break;
                 case EndReason.ArrivedBack:
-                    player.linearVelocity = -along * Mathf.Min(Mathf.Abs(m_v), 3f);
+                    body.linearVelocity = -along * Mathf.Min(Mathf.Abs(m_v), 3f);
                     break;
             }
         }
@@ -722,16 +722,16 @@ public class ZiplineRider : MonoBehaviour, IDoodadController
         // The top speed is taken as at least 1 so the division is safe. For example, at 10 m/s
         // with a top of 20 the ratio is 0.5, giving pitch ×1.05 and volume ×0.75.
         float ratio = Mathf.Clamp01(Mathf.Abs(m_v) / Mathf.Max(1f, MainConfig.ziplineMaxSpeed.Value));
-        float loop = 0.75f + 0.6f * ratio;
+        float pitch = 0.75f + 0.6f * ratio;
         float vol = MainConfig.ziplineSoundVolume.Value * Mathf.Clamp01(0.25f + ratio);
 
         if (m_sfx != null)
         {
-            m_sfx.SetPitchModifier(loop);
+            m_sfx.SetPitchModifier(pitch);
             m_sfx.SetVolumeModifier(vol);
             return;
         }
-        m_audio.pitch = m_basePitch * loop;
+        m_audio.pitch = m_basePitch * pitch;
         m_audio.volume = m_baseVolume * vol;
     }
 
