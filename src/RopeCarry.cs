@@ -114,10 +114,10 @@ namespace CorewoodFortified
                 // Begin records the post's rope point, so every later length and slope is measured
                 // from where the rope was picked up, even if the post object unloads.
                 Begin(anchor);
-                string tooFar = MainConfig.ziplineMaxRopeLength.Value.ToString("0");
+                string maxLength = MainConfig.ziplineMaxRopeLength.Value.ToString("0");
                 ZiplineMessages.Say(player,
-                    LocalisedText.Get("text_zipline_rope_in_hand", tooFar),
-                    LocalisedText.Get("text_zipline_rope_in_hand_short", tooFar));
+                    LocalisedText.Get("text_zipline_rope_in_hand", maxLength),
+                    LocalisedText.Get("text_zipline_rope_in_hand_short", maxLength));
                 return true;
             }
 
