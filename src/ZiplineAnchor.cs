@@ -30,7 +30,7 @@ public class ZiplineAnchor : MonoBehaviour, Hoverable, Interactable
   private bool m_registered;
   private Vector3 m_knownPoint; // where the attached ropes were last seen tied
   private Transform m_gear;
-  private float m_nextAim;
+  private float m_nextCheck;
 
   internal Vector3 RopePoint => transform.TransformPoint(m_localRopePoint);
   internal ZDOID ZdoId => m_zdoid;
@@ -135,9 +135,9 @@ public class ZiplineAnchor : MonoBehaviour, Hoverable, Interactable
   {
     // Throttles both checks to twice a second; AimGear may shorten this while a rope is being
     // carried.
-    if (!m_registered || Time.time < m_nextAim)
+    if (!m_registered || Time.time < m_nextCheck)
       return;
-    m_nextAim = Time.time + 0.5f;
+    m_nextCheck = Time.time + 0.5f;
     // Each check is caught on its own, so a failing move check does not stop the gear aiming.
     try { CheckMoved(); } catch (Exception ex) { ZiplineMessages.LogDebug("Moved zipline post check failed: " + ex.Message); }
     try { AimGear(); }    catch (Exception ex) { ZiplineMessages.LogDebug("Zipline pulley aim failed: " + ex.Message); }
@@ -155,7 +155,7 @@ public class ZiplineAnchor : MonoBehaviour, Hoverable, Interactable
     {
       dir = Player.m_localPlayer.transform.position - post;
       // Follow the player more often while they carry the rope.
-      m_nextAim = Time.time + 0.1f;
+      m_nextCheck = Time.time + 0.1f;
     }
     else
     {
