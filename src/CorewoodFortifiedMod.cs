@@ -32,7 +32,7 @@ namespace CorewoodFortified
         public static readonly string TranslationFilePath = _basePath + pds + "Translations";
         private Harmony harmony;
 
-        public static string newBundle = "corewood_fortified";
+        public static string bundleName = "corewood_fortified";
 
         // Sound prefabs embedded in the asset bundle. If a prefab is missing from the built bundle the mod still loads.
         internal static readonly string[] SfxPrefabs = new[]
@@ -200,10 +200,10 @@ namespace CorewoodFortified
         public static bool LoadAssetBundles()
         {
             // Load asset bundle from resources folder (Has to be like this because of how jotunn loads bundles)
-            cwfortified = AssetUtils.LoadAssetBundleFromResources(newBundle, Assembly.GetExecutingAssembly());
+            cwfortified = AssetUtils.LoadAssetBundleFromResources(bundleName, Assembly.GetExecutingAssembly());
             if (cwfortified == null)
             {
-                Jotunn.Logger.LogError("Failed to load asset bundle with name: " + newBundle);
+                Jotunn.Logger.LogError("Failed to load asset bundle with name: " + bundleName);
                 return false;
             }
             return true;
